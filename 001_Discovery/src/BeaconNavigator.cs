@@ -17,7 +17,7 @@ public class BeaconNavigator : MonoBehaviour
     public bool Completed { get; private set; }
 
     Transform _player;
-    PlayerController _pc;
+    PlayerTraversalController _pc;
     bool _wasGrounded = true;
     float _airStartY;
     float _busyUntil;
@@ -63,7 +63,7 @@ public class BeaconNavigator : MonoBehaviour
             GameObject pg = GameObject.FindGameObjectWithTag(playerTag);
             if (pg == null) return;
             _player = pg.transform;
-            _pc = pg.GetComponent<PlayerController>();
+            _pc = pg.GetComponent<PlayerTraversalController>();
         }
 
         // Runs before the busy check, so falls are still measured during activation delays.
@@ -100,7 +100,7 @@ public class BeaconNavigator : MonoBehaviour
 
     void TrackFall()
     {
-        // Without a PlayerController no falls are tracked. _wasGrounded starts true, so the first
+        // Without a PlayerTraversalController no falls are tracked. _wasGrounded starts true, so the first
         // takeoff records its height.
         if (_pc == null) return;
         bool grounded = _pc.IsGrounded;

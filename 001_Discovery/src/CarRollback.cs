@@ -159,7 +159,7 @@ public class CarRollback : MonoBehaviour
                 if (h.distance < nearestSelf) nearestSelf = h.distance;
                 continue;
             }
-            bool isPlayerGeom = h.collider.GetComponentInParent<PlayerController>() != null
+            bool isPlayerGeom = h.collider.GetComponentInParent<PlayerTraversalController>() != null
                                 || t.CompareTag("Player");
             if (!isPlayerGeom && h.distance < nearestBlocker) nearestBlocker = h.distance;
         }

@@ -69,7 +69,7 @@ public class FootIK : MonoBehaviour
         {
             var state = ptc.currentState;
             isLanding = state == PlayerTraversalController.TraversalState.Landing;
-            isGrounded = state == PlayerTraversalController.TraversalState.Grounded ||
+            isGrounded = state == PlayerTraversalController.TraversalState.Idle ||
                          state == PlayerTraversalController.TraversalState.Walking ||
                          state == PlayerTraversalController.TraversalState.Running ||
                          state == PlayerTraversalController.TraversalState.Crouching;

@@ -75,6 +75,6 @@ public class JumpPad : MonoBehaviour
         // Always launch straight UP: add only the vertical component needed to reach the
         // target launch speed, and leave any horizontal speed the player already has untouched.
         float deltaY = target - v.y;
-        PlayerImpulse.AddImpulse(other, Vector3.up * deltaY, zeroExistingVertical: true);
+        PlayerImpulse.AddImpulse(other, Vector3.up * deltaY, unground: true);
     }
 }

@@ -1,7 +1,7 @@
 using Unity.Cinemachine;
 using UnityEngine;
 
-/// <summary>Follows PlayerController.Local (survives client spawn).</summary>
+/// <summary>Follows PlayerTraversalController.Local (survives client spawn).</summary>
 [RequireComponent(typeof(CinemachineCamera))]
 public class LocalPlayerCameraBinder : MonoBehaviour
 {
@@ -20,7 +20,7 @@ public class LocalPlayerCameraBinder : MonoBehaviour
     /// </summary>
     void Update()
     {
-        var p = PlayerController.Local;
+        var p = PlayerTraversalController.Local;
         if (p != null && cinemachineCamera.Follow == p.transform)
             return;
 

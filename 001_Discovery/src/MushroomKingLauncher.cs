@@ -84,7 +84,7 @@ public class MushroomKingLauncher : MonoBehaviour
     /// Runs as a coroutine on this object: disabling or destroying the launcher mid-delay stops it
     /// with _busy still true, and later triggers are then ignored.
     /// </summary>
-    IEnumerator LaunchSequence(Collider playerCol, PlayerController player)
+    IEnumerator LaunchSequence(Collider playerCol, PlayerTraversalController player)
     {
         _busy = true;
         StartCoroutine(SquashRoutine());

@@ -1,19 +1,19 @@
 using UnityEngine;
 
 /// <summary>
-/// Helpers for reading and pushing the PlayerController behind a collider,
+/// Helpers for reading and pushing the PlayerTraversalController behind a collider,
 /// so collision code can read the player's velocity or give it an impulse.
 /// </summary>
 public static class PlayerImpulse
 {
     /// <summary>
-    /// The PlayerController owning a collider. Walks up the hierarchy: the
+    /// The PlayerTraversalController owning a collider. Walks up the hierarchy: the
     /// component can sit on the root or on a child mesh.
     /// </summary>
-    public static bool TryGet(Collider collider, out PlayerController player)
+    public static bool TryGet(Collider collider, out PlayerTraversalController player)
     {
         // A null collider gives no player rather than throwing.
-        player = collider != null ? collider.GetComponentInParent<PlayerController>() : null;
+        player = collider != null ? collider.GetComponentInParent<PlayerTraversalController>() : null;
         return player != null;
     }
 
@@ -24,13 +24,13 @@ public static class PlayerImpulse
 
     public static bool TryGetVelocity(Collider collider, out Vector3 velocity)
     {
-        if (TryGet(collider, out PlayerController player))
+        if (TryGet(collider, out PlayerTraversalController player))
         {
-            velocity = player.CurrentVelocity;
+            velocity = player.velocity;
             return true;
         }
 
-        // Callers get zero velocity when no PlayerController sits behind the collider.
+        // Callers get zero velocity when no PlayerTraversalController sits behind the collider.
         velocity = Vector3.zero;
         return false;
     }
@@ -38,13 +38,13 @@ public static class PlayerImpulse
     /// <summary>Adds an instant velocity change to the player, optionally ungrounding them.</summary>
     public static bool AddImpulse(Collider collider, Vector3 impulse, bool unground = true)
     {
-        // Returns false and applies nothing when no PlayerController is found.
-        if (!TryGet(collider, out PlayerController player))
+        // Returns false and applies nothing when no PlayerTraversalController is found.
+        if (!TryGet(collider, out PlayerTraversalController player))
         {
             return false;
         }
 
-        player.AddImpulse(impulse, unground);
+        player.ApplyExternalImpulse(impulse, unground);
         return true;
     }
 }

@@ -87,6 +87,14 @@ public class PlayerTraversalController : MonoBehaviour
     public TraversalDetector detector;
     public RopeSwingHandler ropeSwing;
     public MobileInputHandler mobileInput;
+    [Tooltip("The Transform the camera follows. Defaults to this object.")]
+    public Transform playerCamLookTransform;
+
+    /// <summary>The local player, set once its local systems are bound.</summary>
+    public static PlayerTraversalController Local;
+    public bool IsGrounded => isGrounded;
+    /// <summary>True while the ground under the player is moved by a KCC PhysicsMover.</summary>
+    public bool IsRidingMover { get; private set; }
 
     [HideInInspector] public TraversalState currentState;
 
@@ -243,6 +251,7 @@ public class PlayerTraversalController : MonoBehaviour
         anim = GetComponent<Animator>();
         originalCCHeight = cc.height;
         originalCCCenter = cc.center;
+        if (playerCamLookTransform == null) playerCamLookTransform = transform;
 
         BindMobileInput();
 
@@ -325,6 +334,7 @@ public class PlayerTraversalController : MonoBehaviour
         }
 
         // Local player or Single-Player initialization
+        Local = this;
         var staminaSys = GetComponent<StaminaSystem>();
         if (staminaSys != null) staminaSys.BindLocalInstance();
         
@@ -334,7 +344,7 @@ public class PlayerTraversalController : MonoBehaviour
         var healthSys = GetComponent<PlayerHealth>();
         if (healthSys != null) healthSys.BindLocalInstance();
 
-        var cam = FindAnyObjectByType<AAA_ThirdPersonCamera>();
+        var cam = FindAnyObjectByType<ThirdPersonCameraController>();
         if (cam != null) cam.SetPlayer(this);
 
         var mInput = FindAnyObjectByType<MobileInputHandler>();
@@ -349,7 +359,7 @@ public class PlayerTraversalController : MonoBehaviour
         var gameHud = FindAnyObjectByType<GameHUDController>();
         if (gameHud != null) gameHud.SetPlayer(this);
 
-        var camCtrl = FindAnyObjectByType<CameraController>();
+        var camCtrl = FindAnyObjectByType<ThirdPersonCameraController>();
         if (camCtrl != null) camCtrl.SetPlayer(this);
 
         var canvasHud = FindAnyObjectByType<CanvasGameHUDController>();
@@ -496,9 +506,11 @@ public class PlayerTraversalController : MonoBehaviour
             isGrounded = false;
         } else {
             RaycastHit safeGroundHit;
+            IsRidingMover = false;
             if (ProbeGround(out safeGroundHit)) {
                 groundNormal = safeGroundHit.normal;
                 isGrounded = true; 
+                IsRidingMover = safeGroundHit.collider.GetComponentInParent<KinematicCharacterController.PhysicsMover>() != null;
             } else {
                 isGrounded = ccGrounded;
                 if (isGrounded) groundNormal = Vector3.up;
@@ -780,6 +792,17 @@ public class PlayerTraversalController : MonoBehaviour
         // An upward impulse ungrounds the player with the same 0.15 s lock as a jump, so the
         // ground probe cannot cancel it on the next frame.
         if (unground && impulse.y > 0f) {
+            isGrounded = false;
+            jumpCooldownTimer = 0.15f;
+            coyoteCounter = 0f;
+        }
+    }
+
+    /// <summary>The launch velocity replaces the current one, ungrounding as ApplyExternalImpulse does.</summary>
+    public void LaunchWithVelocity(Vector3 launchVelocity)
+    {
+        velocity = launchVelocity;
+        if (launchVelocity.y > 0f) {
             isGrounded = false;
             jumpCooldownTimer = 0.15f;
             coyoteCounter = 0f;

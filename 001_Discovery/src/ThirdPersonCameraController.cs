@@ -142,6 +142,15 @@ public class ThirdPersonCameraController : MonoBehaviour
         }
     }
 
+    /// <summary>Aims this CinemachineCamera at the player's look transform.</summary>
+    public void SetPlayer(PlayerTraversalController player)
+    {
+        CinemachineCamera cam = _camera != null ? _camera : GetComponent<CinemachineCamera>();
+        if (cam == null || player == null) return;
+        cam.Follow = player.playerCamLookTransform;
+        cam.LookAt = player.playerCamLookTransform;
+    }
+
     private void OnDestroy()
     {
         if (_controls == null) return;
@@ -182,7 +191,7 @@ public class ThirdPersonCameraController : MonoBehaviour
     {
         if (_orbitalFollow == null) return;
 
-        PlayerController player = PlayerController.Local;
+        PlayerTraversalController player = PlayerTraversalController.Local;
         Vector3 target = player != null && player.IsRidingMover
             ? Vector3.zero
             : _baseDamping;

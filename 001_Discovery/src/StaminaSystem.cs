@@ -1,0 +1,57 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Sprint stamina for the player it sits on: drains while that player sprints, recovers
+/// otherwise, forbids sprint when empty and draws its bar.
+/// </summary>
+public class StaminaSystem : MonoBehaviour
+{
+    public static StaminaSystem Instance { get; private set; }
+
+    public float maxStamina = 100f;
+    [Tooltip("Stamina used per second of sprinting.")]
+    public float drainPerSecond = 20f;
+    [Tooltip("Stamina recovered per second when not sprinting.")]
+    public float regenPerSecond = 15f;
+
+    [Header("Bar (optional)")]
+    public Image staminaImage;
+    [Tooltip("Shown while stamina is below full.")]
+    public CanvasGroup staminaBarGroup;
+
+    private float _current;
+    private PlayerTraversalController _player;
+
+    public bool CanSprint => _current > 0f;
+    public float StaminaNormalized => maxStamina > 0f ? _current / maxStamina : 0f;
+
+    private void Awake()
+    {
+        _current = maxStamina;
+        _player = GetComponent<PlayerTraversalController>();
+        if (Instance == null) Instance = this;
+    }
+
+    /// <summary>Makes this component the static Instance (the local player's).</summary>
+    public void BindLocalInstance()
+    {
+        Instance = this;
+    }
+
+    public void RefillFull()
+    {
+        _current = maxStamina;
+    }
+
+    private void Update()
+    {
+        bool sprinting = _player != null && _player.currentState == PlayerTraversalController.TraversalState.Sprinting;
+        _current = sprinting
+            ? Mathf.Max(0f, _current - drainPerSecond * Time.deltaTime)
+            : Mathf.Min(maxStamina, _current + regenPerSecond * Time.deltaTime);
+
+        if (staminaImage != null) staminaImage.fillAmount = StaminaNormalized;
+        if (staminaBarGroup != null) staminaBarGroup.alpha = StaminaNormalized < 1f ? 1f : 0f;
+    }
+}
