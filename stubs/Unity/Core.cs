@@ -72,7 +72,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool active = true, dontDestroy;
+        internal bool active = true, dontDestroy, isPrefab;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public Transform transform { get; private set; }

@@ -48,6 +48,15 @@ namespace UnityEngine
                         if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null) m.Invoke(null, null);
         }
 
+        /// <summary>Stand-in only: makes an object a prefab asset, out of the scene (no messages, not
+        /// found, kept across loads); Instantiate makes active scene copies of it. Build it inactive.</summary>
+        public static GameObject MakePrefab(GameObject go)
+        {
+            foreach (var t in go.transform.Subtree().ToList()) objects.Remove(t.gameObject);
+            go.isPrefab = true;
+            return go;
+        }
+
         /// <summary>Steps frames in real time until Application.Quit; returns the exit code.</summary>
         public static int Run(Func<bool> keepGoing = null, float frame = 1f / 60f)
         {
@@ -258,7 +267,7 @@ namespace UnityEngine
             foreach (var (a, b) in pairs) if (a is Transform ta) { var tb = (Transform)b; tb.localPosition = ta.localPosition; tb.localRotation = ta.localRotation; tb.localScale = ta.localScale; }
             if (pos.HasValue) root.transform.position = pos.Value;
             if (rot.HasValue) root.transform.rotation = rot.Value;
-            foreach (var t in root.transform.Subtree().ToList()) t.gameObject.active = ((GameObject)map.First(kv => kv.Value == t.gameObject).Key).active;
+            foreach (var t in root.transform.Subtree().ToList()) { var orig = (GameObject)map.First(kv => kv.Value == t.gameObject).Key; t.gameObject.active = orig.active || orig.isPrefab; }
             foreach (var t in root.transform.Subtree().ToList())
                 if (t.gameObject.activeInHierarchy) foreach (var c in t.gameObject.components.ToArray()) if (!(c is Transform)) Activate(c);
             return root;

@@ -20,7 +20,7 @@ namespace UnityEngine
         /// <summary>Stand-in only: the host presses a virtual button for the next frame.</summary>
         public static void PressButton(string name) => buttonsDown.Add(name);
         internal static void EndFrame() => buttonsDown.Clear();
-        internal static void ResetState() { axes.Clear(); keys.Clear(); buttonsDown.Clear(); }
+        internal static void ResetState() { axes.Clear(); keys.Clear(); buttonsDown.Clear(); InputSystem.InputSystem.devices.Clear(); InputSystem.InputSystem.enabledActions.Clear(); }
         public static float GetAxisRaw(string n) => axes.TryGetValue(n, out var v) ? v : 0f;
         public static float GetAxis(string n) => GetAxisRaw(n);
         public static bool GetKey(KeyCode k) => keys.Contains(k);
