@@ -1337,7 +1337,7 @@ public class PlayerTraversalController : MonoBehaviour
         
         // The angle step is linear speed over radius. With pipe 0.35 and controller 0.5 the orbit
         // radius is 0.9, so the default 2 gives about 2.2 rad/s.
-        currentAngle -= dir * (hangMoveSpeed / Mathf.Max(orbitRadius, 0.1f)) * Time.deltaTime;
+        currentAngle += dir * (hangMoveSpeed / Mathf.Max(orbitRadius, 0.1f)) * Time.deltaTime;
         Vector3 nextPos = _pipeCenter + new Vector3(Mathf.Cos(currentAngle), 0f, Mathf.Sin(currentAngle)) * orbitRadius;
         nextPos.y = transform.position.y;
         

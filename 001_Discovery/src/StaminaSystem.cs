@@ -15,6 +15,9 @@ public class StaminaSystem : MonoBehaviour
     [Tooltip("Stamina recovered per second when not sprinting.")]
     public float regenPerSecond = 15f;
 
+    [Tooltip("Once emptied, sprint stays refused until stamina is back to this share.")]
+    [Range(0f, 1f)] public float recoverThreshold = 0.25f;
+
     [Header("Bar (optional)")]
     public Image staminaImage;
     [Tooltip("Shown while stamina is below full.")]
@@ -22,8 +25,9 @@ public class StaminaSystem : MonoBehaviour
 
     private float _current;
     private PlayerTraversalController _player;
+    private bool _exhausted;
 
-    public bool CanSprint => _current > 0f;
+    public bool CanSprint => !_exhausted && _current > 0f;
     public float StaminaNormalized => maxStamina > 0f ? _current / maxStamina : 0f;
 
     private void Awake()
@@ -42,6 +46,7 @@ public class StaminaSystem : MonoBehaviour
     public void RefillFull()
     {
         _current = maxStamina;
+        _exhausted = false;
     }
 
     private void Update()
@@ -50,6 +55,8 @@ public class StaminaSystem : MonoBehaviour
         _current = sprinting
             ? Mathf.Max(0f, _current - drainPerSecond * Time.deltaTime)
             : Mathf.Min(maxStamina, _current + regenPerSecond * Time.deltaTime);
+        if (_current <= 0f) _exhausted = true;
+        else if (StaminaNormalized >= recoverThreshold) _exhausted = false;
 
         if (staminaImage != null) staminaImage.fillAmount = StaminaNormalized;
         if (staminaBarGroup != null) staminaBarGroup.alpha = StaminaNormalized < 1f ? 1f : 0f;

@@ -168,7 +168,7 @@ namespace UnityEngine
             for (int i = 0; i < 3; i++)
             {
                 float h = half[i] + R;
-                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < -h || o[i] > h) return false; continue; }
+                if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < -h - 1e-4f || o[i] > h + 1e-4f) return false; continue; }
                 float t1 = (-h - o[i]) / d[i], t2 = (h - o[i]) / d[i];
                 if (t1 > t2) (t1, t2) = (t2, t1);
                 tmin = Math.Max(tmin, t1); tmax = Math.Min(tmax, t2);

@@ -24,11 +24,11 @@ namespace UnityEngine.UIElements
     }
     public struct StyleLength
     {
-        public Length value; public StyleKeyword keyword;
-        public StyleLength(Length l) { value = l; keyword = StyleKeyword.Undefined; }
+        public Length value; public StyleKeyword keyword; internal bool set;
+        public StyleLength(Length l) { value = l; keyword = StyleKeyword.Undefined; set = true; }
         public static implicit operator StyleLength(float v) => new StyleLength(new Length(v));
         public static implicit operator StyleLength(Length l) => new StyleLength(l);
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength { keyword = k };
+        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength { keyword = k, set = true };
     }
     public struct StyleFloat { public float value; public static implicit operator StyleFloat(float v) => new StyleFloat { value = v }; }
     public struct Translate { public Length x, y; public Translate(float x, float y) { this.x = new Length(x); this.y = new Length(y); } }
@@ -64,25 +64,22 @@ namespace UnityEngine.UIElements
         internal readonly List<(Type, Delegate, bool)> callbacks = new List<(Type, Delegate, bool)>();
         public VisualElement() { resolvedStyle = new IResolvedStyle(this); }
         public void Add(VisualElement c) { c.parent = this; kids.Add(c); }
-        static float Px(StyleLength l, float of) => l.keyword != StyleKeyword.Undefined ? float.NaN : l.value.unit == LengthUnit.Percent ? of * l.value.value / 100f : l.value.value;
-        /// <summary>The layout box in panel pixels: left/top/width/height from the style, stretched
-        /// between left and right (top and bottom) when no width (height) is set.</summary>
+        static float? Px(StyleLength l, float of) => !l.set || l.keyword != StyleKeyword.Undefined ? (float?)null : l.value.unit == LengthUnit.Percent ? of * l.value.value / 100f : l.value.value;
+        static void Axis(StyleLength lo, StyleLength hi, StyleLength size, float extent, out float start, out float length)
+        {
+            float? a = Px(lo, extent), b = Px(hi, extent), w = Px(size, extent);
+            length = w ?? extent - (a ?? 0f) - (b ?? 0f);
+            start = a ?? (b.HasValue && w.HasValue ? extent - b.Value - w.Value : 0f);
+        }
+        /// <summary>The layout box in panel pixels, from the absolute style: left/top offsets and
+        /// width/height, stretched between the opposite offsets when no size is set.</summary>
         public Rect worldBound
         {
             get
             {
                 Rect p = parent == null ? new Rect(0, 0, Screen.width, Screen.height) : parent.worldBound;
-                float Axis(StyleLength a, StyleLength b, StyleLength size, float extent, out float start)
-                {
-                    float s = Px(a, extent), e = Px(b, extent), w = Px(size, extent);
-                    bool hasA = !float.IsNaN(s) && (a.value.value != 0 || a.value.unit != LengthUnit.Pixel || a.keyword == StyleKeyword.Undefined);
-                    if (float.IsNaN(s)) s = 0; if (float.IsNaN(e)) e = 0;
-                    if (float.IsNaN(w) || (size.value.value == 0 && size.keyword == StyleKeyword.Undefined && size.value.unit == LengthUnit.Pixel)) w = extent - s - e;
-                    start = s;
-                    return w;
-                }
-                float w = Axis(style.left, style.right, style.width, p.width, out float x);
-                float h = Axis(style.top, style.bottom, style.height, p.height, out float y);
+                Axis(style.left, style.right, style.width, p.width, out float x, out float w);
+                Axis(style.top, style.bottom, style.height, p.height, out float y, out float h);
                 return new Rect(p.x + x + style.translate.value.x.value, p.y + y + style.translate.value.y.value, w, h);
             }
         }
