@@ -14,6 +14,8 @@ public abstract class Scene
 
     protected Scene()
     {
+        Mirror.NetworkClient.Shutdown();
+        Mirror.NetworkServer.Shutdown();
         Host.Reset();
         Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Application.isMobilePlatform = false;
@@ -28,6 +30,45 @@ public abstract class Scene
     }
 
     protected static void Run(float seconds) => Host.Advance(seconds);
+
+    /// <summary>Steps frames until the condition holds, for work done on other threads or processes.</summary>
+    protected static bool Until(Func<bool> condition, float realSeconds = 10f)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < realSeconds)
+        {
+            if (condition()) return true;
+            Host.Step(1f / 60f);
+            System.Threading.Thread.Sleep(2);
+        }
+        return condition();
+    }
+
+    protected static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        return port;
+    }
+
+    /// <summary>The network rig of the Home scene: a NetworkManager with its transport and a
+    /// player prefab holding NetworkIdentity and PlayerNetworkEvents.</summary>
+    protected static Mirror.NetworkManager Rig(int port, Action<GameObject> extra = null)
+    {
+        var prefab = new GameObject("NetPlayer");
+        prefab.SetActive(false);
+        prefab.AddComponent<Mirror.NetworkIdentity>();
+        prefab.AddComponent<PlayerNetworkEvents>();
+        Host.MakePrefab(prefab);
+        var rig = new GameObject("NetworkManager");
+        rig.SetActive(false);
+        rig.AddComponent<kcp2k.KcpTransport>().port = (ushort)port;
+        var nm = rig.AddComponent<Mirror.NetworkManager>();
+        nm.playerPrefab = prefab;
+        extra?.Invoke(rig);
+        rig.SetActive(true);
+        return nm;
+    }
 
     protected static GameObject Box(string name, Vector3 center, Vector3 size, int layer = Ground, bool trigger = false)
     {

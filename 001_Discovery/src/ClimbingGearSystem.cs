@@ -77,6 +77,7 @@ public class ClimbingGearSystem : MonoBehaviour
         // Overwrites any value from the inspector; it becomes null if no StaminaSystem is on this
         // GameObject.
         stamina = GetComponent<StaminaSystem>();
+        if (player == null) player = GetComponent<PlayerTraversalController>();
         if (debugClearAllGearOnStart)
         {
             ResetAllGear();
@@ -223,8 +224,8 @@ public class ClimbingGearSystem : MonoBehaviour
         float dashDistance = 5f;
         float dashDuration = 0.18f;
         float elapsed = 0f;
-        // Requires player to be assigned and to have a CharacterController; otherwise this throws
-        // here.
+        // Requires a player (assigned, or the one this component sits on) with a CharacterController;
+        // otherwise this throws here.
         var cc = player.GetComponent<CharacterController>();
         Vector3 dashDir = player.transform.forward;
 

@@ -21,7 +21,7 @@ public class LocalPlayerCameraBinder : MonoBehaviour
     void Update()
     {
         var p = PlayerTraversalController.Local;
-        if (p != null && cinemachineCamera.Follow == p.transform)
+        if (p != null && cinemachineCamera.Follow == p.playerCamLookTransform)
             return;
 
         if (p != null)

@@ -53,6 +53,9 @@ public class VictoryZone : MonoBehaviour
             GameHUDController.Instance.AddRankPoints(levelCompleteBonus + timeBonus);
         }
 
+        // The uGUI HUD stops its own timer at the finish line.
+        if (CanvasGameHUDController.Instance != null) CanvasGameHUDController.Instance.NotifyGoalReached();
+
         Debug.Log($"LEVEL COMPLETE! Base Bonus: {levelCompleteBonus} | Time Bonus: {timeBonus}");
     }
 }
