@@ -39,7 +39,7 @@ public abstract class Scene
         {
             if (condition()) return true;
             Host.Step(1f / 60f);
-            System.Threading.Thread.Sleep(2);
+            System.Threading.Thread.Sleep(15);     // about real time, so game timers and network replies keep pace
         }
         return condition();
     }

@@ -62,7 +62,7 @@ namespace Mirror
         public static int maxConnections = 100;
         public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
         static TcpListener listener;
-        static int nextId = 1;
+        static int nextId = 1, generation;
         internal static readonly ConcurrentQueue<Action> inbox = new ConcurrentQueue<Action>();
 
         public static void Listen(int max)
@@ -71,14 +71,14 @@ namespace Mirror
             if (!listen) return;
             listener = new TcpListener(IPAddress.Loopback, Transport.active.ServerPort);
             listener.Start();
-            var l = listener;
+            var l = listener; int gen = generation;
             Task.Run(async () =>
             {
                 while (true)
                 {
                     TcpClient c;
                     try { c = await l.AcceptTcpClientAsync(); } catch (Exception) { return; }
-                    inbox.Enqueue(() => Accept(c));
+                    inbox.Enqueue(() => { if (gen == generation) Accept(c); else c.Close(); });
                 }
             });
         }
@@ -127,7 +127,7 @@ namespace Mirror
             listener?.Stop(); listener = null;
             foreach (var c in connections.Values.ToList()) Disconnect(c);
             connections.Clear();
-            active = false; listen = true;
+            active = false; listen = true; generation++;
         }
 
         internal static void Pump() { while (inbox.TryDequeue(out var a)) a(); }

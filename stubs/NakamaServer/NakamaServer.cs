@@ -26,7 +26,7 @@ namespace NakamaStandIn
     public class GameServerEntry
     {
         public string Id, Host, Region;
-        public int Port, Capacity, PlayerCount;
+        public int Port, Capacity, PlayerCount, Heartbeats;
         public bool InUse;
         public DateTime ReservedUntil;
         public bool Free => !InUse && PlayerCount == 0 && DateTime.UtcNow > ReservedUntil;
@@ -188,6 +188,7 @@ namespace NakamaStandIn
         {
             string id = a["server_id"]?.GetValue<string>();
             if (id == null || !Servers.TryGetValue(id, out var s)) return new JsonObject { ["reregister"] = true }.ToJsonString();
+            s.Heartbeats++;
             s.PlayerCount = a["player_count"]?.GetValue<int>() ?? 0;
             s.InUse = a["in_use"]?.GetValue<bool>() ?? false;
             if (s.InUse) s.ReservedUntil = DateTime.MinValue;
