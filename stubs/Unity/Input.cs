@@ -98,7 +98,8 @@ namespace UnityEngine.InputSystem
         object last;
         public event Action<CallbackContext> performed;
         public bool enabled { get; private set; }
-        public InputControl activeControl { get; private set; }
+        InputControl _active;
+        public InputControl activeControl { get { Read(); return _active; } }
         internal IEnumerable<InputDevice> deviceFilter;
         public InputAction(string name = null, string type = "Value", string binding = null, string expectedControlType = "Vector2")
         {
@@ -111,7 +112,7 @@ namespace UnityEngine.InputSystem
         public void Dispose() => Disable();
         object Read()
         {
-            activeControl = null;
+            _active = null;
             foreach (var b in bindings)
             {
                 int i = b.IndexOf('/'); string layout = b.Substring(1, i - 2), ctrl = b.Substring(i + 1);
@@ -119,7 +120,7 @@ namespace UnityEngine.InputSystem
                 {
                     if (d.layout != layout) continue;
                     var c = d.Find(ctrl);
-                    if (c != null && !IsZero(c.value)) { activeControl = c; return c.value; }
+                    if (c != null && !IsZero(c.value)) { _active = c; return c.value; }
                 }
             }
             return expectedControlType == "Axis" ? (object)0f : Vector2.zero;

@@ -116,7 +116,7 @@ namespace UnityEngine.UIElements
             if (captures.TryGetValue(evt.pointerId, out var cap)) { cap.SendEvent(evt); return; }
             var hit = Descendants().LastOrDefault(e => e.pickingMode == PickingMode.Position && e.style.display.value != DisplayStyle.None && e.worldBound.Contains(evt.position)) ?? this;
             hit.SendEvent(evt);
-            if (evt is PointerUpEvent && !evt.immediateStopped) hit.SendEvent(new ClickEvent { position = evt.position, pointerId = evt.pointerId });
+            if (evt is PointerUpEvent) hit.SendEvent(new ClickEvent { position = evt.position, pointerId = evt.pointerId });
         }
         internal static void ClearCaptures() => captures.Clear();
     }
