@@ -148,7 +148,6 @@ namespace UnityEngine
             return Host.objects.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
         public static GameObject FindGameObjectWithTag(string tag) => Host.objects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Host.objects.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -175,12 +174,10 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public Component GetComponent(string t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string method, object arg = null) => gameObject.SendMessage(method, arg);
     }
 
     public class Behaviour : Component
@@ -220,11 +217,7 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine co) { if (co != null) co.done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var co in Host.coroutines) if (co.owner == this && co.stack.Contains(routine)) co.done = true; }
         public void StopCoroutine(string method) { foreach (var co in Host.coroutines) if (co.owner == this && co.methodName == method) co.done = true; }
-        public void StopAllCoroutines() { foreach (var co in Host.coroutines) if (co.owner == this) co.done = true; }
         public void Invoke(string method, float delay) => Host.invokes.Add((this, method, Time.time + delay));
-        public void CancelInvoke(string method) => Host.invokes.RemoveAll(i => i.Item1 == this && i.Item2 == method);
-        public bool IsInvoking(string method) => Host.invokes.Any(i => i.Item1 == this && i.Item2 == method);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -238,14 +231,7 @@ namespace UnityEngine
         internal bool done, fixedPassed;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float s) { seconds = s; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float until;
-        public WaitForSecondsRealtime(float s) { until = Time.realtimeSinceStartup + s; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -259,12 +245,6 @@ namespace UnityEngine
         public WaitUntil(Func<bool> p) { pred = p; }
         public override bool keepWaiting => !pred();
     }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> pred;
-        public WaitWhile(Func<bool> p) { pred = p; }
-        public override bool keepWaiting => pred();
-    }
     public class AsyncOperation : YieldInstruction { public bool isDone { get; internal set; } public float progress => isDone ? 1f : 0f; }
 
     public static class Time
@@ -276,7 +256,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => (float)Host.clock.Elapsed.TotalSeconds;
         public static int frameCount { get; internal set; }
     }
 
@@ -296,8 +275,6 @@ namespace UnityEngine
         public static void LogError(object m) => Write(LogType.Error, m);
         public static void LogError(object m, Object ctx) => Write(LogType.Error, m);
         public static void LogException(Exception e) => Write(LogType.Exception, e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c = default, float d = 0f) { }
     }
 
     public static class Application
@@ -307,7 +284,6 @@ namespace UnityEngine
         internal static void Raise(string s, LogType t) => logMessageReceived?.Invoke(s, "", t);
         public static bool isPlaying => true;
         public static bool isMobilePlatform { get; set; }
-        public static bool isBatchMode { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0";
@@ -334,10 +310,6 @@ namespace UnityEngine
         internal static void Unload() => data = null;
         public static int GetInt(string k, int d = 0) => Data.TryGetValue(k, out var v) && int.TryParse(v, out int i) ? i : d;
         public static void SetInt(string k, int v) => Data[k] = v.ToString();
-        public static string GetString(string k, string d = "") => Data.TryGetValue(k, out var v) ? v : d;
-        public static void SetString(string k, string v) => Data[k] = v;
-        public static bool HasKey(string k) => Data.ContainsKey(k);
-        public static void DeleteAll() { Data.Clear(); Save(); }
         public static void Save()
         {
             System.IO.Directory.CreateDirectory(Application.persistentDataPath);
@@ -360,7 +332,7 @@ namespace UnityEngine
         public static Rect safeArea { get => _safe ?? new Rect(0, 0, width, height); set => _safe = value; }
     }
     public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor { public static CursorLockMode lockState { get; set; } public static bool visible { get; set; } = true; }
+    public static class Cursor { public static CursorLockMode lockState { get; set; } }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -393,7 +365,6 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     public struct Scene { public string name { get; internal set; } public bool IsValid() => name != null; }
-    public enum LoadSceneMode { Single, Additive }
     public static class SceneManager
     {
         internal static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>();

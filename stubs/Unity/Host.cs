@@ -17,7 +17,6 @@ namespace UnityEngine
         internal static readonly List<(MonoBehaviour, string, float)> invokes = new List<(MonoBehaviour, string, float)>();
         static readonly List<(Object, float)> destroys = new List<(Object, float)>();
         static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
-        internal static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         static float fixedAcc;
         public static int ExitCode { get; internal set; }
         public static bool QuitRequested { get; internal set; }
@@ -103,7 +102,6 @@ namespace UnityEngine
             foreach (var co in coroutines.ToList()) if (Ready(co)) Advance(co);
             foreach (var b in live) if (b.isActiveAndEnabled && b.gameObject.GetComponent<Animator>() is Animator a && a.isActiveAndEnabled) Send(b, "OnAnimatorIK", 0);
             foreach (var b in live) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
-            foreach (var co in coroutines.ToList()) if (co.wait is WaitForEndOfFrame) Advance(co);
             coroutines.RemoveAll(c => c.done);
             EndOfFrame();
             Input.EndFrame();
@@ -128,7 +126,7 @@ namespace UnityEngine
             {
                 case null: return true;
                 case WaitForSeconds _: return Time.time >= co.resumeAt - 1e-5f;
-                case WaitForFixedUpdate _: case WaitForEndOfFrame _: return false;
+                case WaitForFixedUpdate _: return false;
                 case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine other: return other.done;
                 case AsyncOperation op: return op.isDone;

@@ -22,10 +22,8 @@ namespace UnityEngine
         internal static void EndFrame() => buttonsDown.Clear();
         internal static void ResetState() { axes.Clear(); keys.Clear(); buttonsDown.Clear(); InputSystem.InputSystem.devices.Clear(); InputSystem.InputSystem.enabledActions.Clear(); }
         public static float GetAxisRaw(string n) => axes.TryGetValue(n, out var v) ? v : 0f;
-        public static float GetAxis(string n) => GetAxisRaw(n);
         public static bool GetKey(KeyCode k) => keys.Contains(k);
         public static bool GetButtonDown(string n) => buttonsDown.Contains(n);
-        public static Vector3 mousePosition { get; set; }
     }
 }
 
@@ -89,7 +87,6 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class InputBinding { public string path; }
     public class InputAction
     {
         public string name { get; }
@@ -156,7 +153,6 @@ namespace UnityEngine.InputSystem
     {
         public List<InputAction> actions { get; } = new List<InputAction>();
         public List<InputControlScheme> controlSchemes { get; } = new List<InputControlScheme>();
-        public InputAction FindAction(string n) => actions.FirstOrDefault(a => a.name == n);
     }
 
     /// <summary>Sends "On" + action name messages to its object (the message behaviour) when an

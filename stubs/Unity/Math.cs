@@ -85,8 +85,6 @@ namespace UnityEngine
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static Vector3 Project(Vector3 v, Vector3 n) { float s = n.sqrMagnitude; return s < 1e-12f ? zero : n * (Dot(v, n) / s); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static float Angle(Vector3 a, Vector3 b)
         {
@@ -205,17 +203,14 @@ namespace UnityEngine
         public static int Clamp(int v, int a, int b) => v < a ? a : v > b ? b : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float cur, float target, float maxDelta) => Math.Abs(target - cur) <= maxDelta ? target : cur + Math.Sign(target - cur) * maxDelta;
         public static float Repeat(float t, float len) => Clamp(t - (float)Math.Floor(t / len) * len, 0f, len);
         public static float DeltaAngle(float a, float b) { float d = Repeat(b - a, 360f); return d > 180f ? d - 360f : d; }
         public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
     }
 
     public struct Color
@@ -276,8 +271,6 @@ namespace UnityEngine
         public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { t = pos, r = q, s = s };
         public Vector3 MultiplyPoint(Vector3 p) => t + r * Vector3.Scale(s, p);
-        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyPoint(p);
-        public Vector3 MultiplyVector(Vector3 v) => r * Vector3.Scale(s, v);
     }
 
     public struct LayerMask
@@ -285,15 +278,11 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        static readonly Dictionary<string, int> names = new Dictionary<string, int> { { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 } };
-        public static int NameToLayer(string n) => names.TryGetValue(n, out int l) ? l : -1;
-        public static int GetMask(params string[] ns) { int m = 0; foreach (var n in ns) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 
     public static class Random
     {
         static System.Random rng = new System.Random(12345);
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float a, float b) => a + (b - a) * value;
         public static int Range(int a, int b) => a >= b ? a : rng.Next(a, b);

@@ -31,8 +31,6 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    public struct Ray { public Vector3 origin, direction; public Ray(Vector3 o, Vector3 d) { origin = o; direction = d.normalized; } }
-
     internal struct Shape
     {
         public int kind; // 0 point, 1 segment, 2 box
@@ -190,7 +188,6 @@ namespace UnityEngine
         internal abstract Shape Shape { get; }
         public Bounds bounds => Shape.Bounds;
         internal bool Live => _enabled && !destroyed && gameObject.activeInHierarchy;
-        public Vector3 ClosestPoint(Vector3 p) { var s = Shape; return s.CoreDistance(p, out var c, out var n) <= s.r ? p : c + n * s.r; }
     }
 
     public class BoxCollider : Collider
@@ -230,7 +227,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Shape Shape
         {
             get
@@ -248,8 +244,6 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
         public bool isGrounded { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
         public Vector3 velocity { get; private set; }
@@ -273,7 +267,6 @@ namespace UnityEngine
             if (Time.deltaTime > 0) velocity = (transform.position - start) / Time.deltaTime;
             return flags;
         }
-        public bool SimpleMove(Vector3 speed) { Move((speed + Physics.gravity) * Time.deltaTime); return isGrounded; }
     }
 
     public class Rigidbody : Component
@@ -282,7 +275,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
@@ -290,12 +282,7 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void WakeUp() { }
-        public void Sleep() { }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion q) => transform.rotation = q;
-        public void AddForce(Vector3 f) => linearVelocity += f / Math.Max(1e-4f, mass) * Time.fixedDeltaTime;
     }
 
     public static class Physics
@@ -318,8 +305,6 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(o, d, out _, max, mask, q);
         public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(o, 0f, d, out hit, max, mask, q);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hit, max, mask, q);
-        public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(o, 0f, d, max, mask, q, false).ToArray();
         public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var hits = Cast(o, 0f, d, max, mask, q, false).OrderBy(h => h.distance).Take(results.Length).ToArray();

@@ -18,19 +18,8 @@ namespace UnityEngine
         public Vector4[] tangents { get; set; } = new Vector4[0];
         Bounds? _bounds;
         public Bounds bounds { get => _bounds ?? Calc(); set => _bounds = value; }
-        public int vertexCount => vertices.Length;
         Bounds Calc() { if (vertices.Length == 0) return default; var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); return b; }
         public void RecalculateBounds() => _bounds = Calc();
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                Vector3 f = Vector3.Cross(vertices[triangles[i + 1]] - vertices[triangles[i]], vertices[triangles[i + 2]] - vertices[triangles[i]]);
-                n[triangles[i]] += f; n[triangles[i + 1]] += f; n[triangles[i + 2]] += f;
-            }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
         internal Mesh Copy() => new Mesh { name = name, vertices = (Vector3[])vertices.Clone(), normals = (Vector3[])normals.Clone(), uv = (Vector2[])uv.Clone(), triangles = (int[])triangles.Clone(), colors = (Color[])colors.Clone(), tangents = (Vector4[])tangents.Clone(), _bounds = _bounds };
     }
 
@@ -70,7 +59,6 @@ namespace UnityEngine
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public void SetVector(string n, Vector4 v) => props[n] = v;
     }
 
     public class Renderer : Component
@@ -79,7 +67,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         Material[] _shared = new Material[0]; bool instanced;
         public Material sharedMaterial { get => _shared.FirstOrDefault(); set { _shared = new[] { value }; instanced = false; } }
-        public Material[] sharedMaterials { get => _shared; set { _shared = value; instanced = false; } }
         public Material material { get => materials.FirstOrDefault(); set { _shared = new[] { value }; instanced = false; } }
         public Material[] materials
         {
@@ -132,8 +119,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -167,7 +152,6 @@ namespace UnityEngine
         public void Rebind() { }
         public void Update(float dt) { }
         public void SetBool(int id, bool v) => parameters[id] = v;
-        public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && v is bool b && b;
         public void SetFloat(int id, float v) => parameters[id] = v;
         public void SetFloat(int id, float v, float damp, float dt) => parameters[id] = v;
         public float GetFloat(int id) => parameters.TryGetValue(id, out var v) && v is float f ? f : 0f;

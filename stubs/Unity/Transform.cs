@@ -16,7 +16,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Subtree() { yield return this; foreach (var c in children.ToList()) foreach (var d in c.Subtree()) yield return d; }
 
@@ -45,9 +44,6 @@ namespace UnityEngine
             return new Vector3(l.x / NZ(s.x), l.y / NZ(s.y), l.z / NZ(s.z));
         }
         static float NZ(float f) => System.Math.Abs(f) < 1e-9f ? 1e-9f : f;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -64,7 +60,6 @@ namespace UnityEngine
             }
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void Translate(Vector3 d) => position += rotation * d;
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
         {
             if (space == Space.Self) localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
@@ -75,8 +70,6 @@ namespace UnityEngine
             var q = Quaternion.Euler(x, y, z);
             if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation;
         }
-        public void LookAt(Vector3 target) { if ((target - position).sqrMagnitude > 0f) rotation = Quaternion.LookRotation(target - position); }
-        public void LookAt(Transform t) => LookAt(t.position);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public Transform Find(string path)
         {
@@ -88,7 +81,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
     }
 
     /// <summary>Anchored UI rectangle; its screen rect is laid out from the parent's (the screen
@@ -132,7 +124,5 @@ namespace UnityEngine
             localPoint = screenPoint - new Vector2(s.x + s.width * rect.pivot.x, s.y + s.height * rect.pivot.y);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 p) => rect.ScreenRect.Contains(p);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 p, Camera cam) => rect.ScreenRect.Contains(p);
     }
 }

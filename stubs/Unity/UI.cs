@@ -39,8 +39,6 @@ namespace UnityEngine
     public class CanvasGroup : Component
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }
 
@@ -60,7 +58,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData e); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData e); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData e); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData e); }
 
     public class EventSystem : Behaviour
@@ -74,22 +71,6 @@ namespace UnityEngine.EventSystems
             foreach (var g in Object.FindObjectsByType<UI.Graphic>(FindObjectsSortMode.None))
                 if (g.raycastTarget && g.isActiveAndEnabled && g.transform is RectTransform rt && rt.ScreenRect.Contains(data.position))
                     results.Add(new RaycastResult { gameObject = g.gameObject });
-        }
-        /// <summary>Stand-in only: what the input module does for a press, drag or release at a
-        /// screen point — the topmost hit object's handlers get the event.</summary>
-        public void Pointer(string phase, Vector2 position, int pointerId = 0)
-        {
-            var data = new PointerEventData(this) { position = position, pointerId = pointerId };
-            var hits = new List<RaycastResult>(); RaycastAll(data, hits);
-            if (hits.Count == 0) return;
-            foreach (var h in hits.Last().gameObject.GetComponents<IEventSystemHandler>())
-            {
-                if (phase == "down" && h is IPointerDownHandler d) d.OnPointerDown(data);
-                if (phase == "drag" && h is IDragHandler g) g.OnDrag(data);
-                if (phase == "up" && h is IPointerUpHandler u) u.OnPointerUp(data);
-                if (phase == "up" && h is IPointerClickHandler c) c.OnPointerClick(data);
-                if (phase == "exit" && h is IPointerExitHandler x) x.OnPointerExit(data);
-            }
         }
     }
 }
@@ -110,12 +91,10 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
     public class Text : Graphic { public string text { get; set; } = ""; }
-    public class Button : Behaviour, IPointerClickHandler
+    public class Button : Behaviour
     {
         [Serializable] public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        public bool interactable { get; set; } = true;
-        public void OnPointerClick(PointerEventData e) { if (isActiveAndEnabled && interactable) onClick.Invoke(); }
     }
 }
 
@@ -131,7 +110,6 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public bool enableAutoSizing { get; set; }
-        public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; }
     }
