@@ -85,11 +85,7 @@ public class CameraHudTests : Scene
     public void Camera_pulls_in_when_looking_up_over_ground_and_rides_without_damping()
     {
         Floor();
-        var top = new GameObject("Top"); top.transform.position = new Vector3(0, 10, 0);
-        var lift = Box("Lift", new Vector3(0, 0.25f, 0), new Vector3(3, 0.5f, 3));
-        lift.SetActive(false);
-        lift.AddComponent<LiftController>().destination = top.transform;
-        lift.SetActive(true);
+        Lift(10f);
         var cam = Camera3rd(out var orbit, out _);
         var p = Player(new Vector3(0, 0.6f, 0));
         Run(0.1f);

@@ -79,6 +79,20 @@ public abstract class Scene
         return go;
     }
 
+    /// <summary>A 3 x 3 lift deck at the origin travelling up to the given height.</summary>
+    protected static LiftController Lift(float topY, Action<LiftController> setup = null, Action<GameObject> extra = null)
+    {
+        var top = new GameObject("Top"); top.transform.position = new Vector3(0, topY, 0);
+        var lift = Box("Lift", new Vector3(0, 0.25f, 0), new Vector3(3, 0.5f, 3));
+        lift.SetActive(false);
+        var lc = lift.AddComponent<LiftController>();
+        lc.destination = top.transform;
+        setup?.Invoke(lc);
+        extra?.Invoke(lift);
+        lift.SetActive(true);
+        return lc;
+    }
+
     protected static GameObject Floor(float y = 0f) => Box("Floor", new Vector3(0, y - 0.5f, 0), new Vector3(200, 1, 200));
 
     /// <summary>The player as its prefab holds it: a 1.8 m controller with its feet at the pivot.</summary>

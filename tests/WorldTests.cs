@@ -204,12 +204,8 @@ public class WorldTests : Scene
     public void Lift_rises_with_the_player_aboard_and_returns()
     {
         Floor();
-        var top = new GameObject("Top"); top.transform.position = new Vector3(0, 6, 0);
-        var lift = Box("Lift", new Vector3(0, 0.25f, 0), new Vector3(3, 0.5f, 3));
-        lift.SetActive(false);
-        var lc = lift.AddComponent<LiftController>();
-        lc.destination = top.transform; lc.activationDelay = 0.5f; lc.returnDelay = 1f; lc.riseDuration = 2f; lc.returnDuration = 1f;
-        lift.SetActive(true);
+        var lc = Lift(6f, l => { l.activationDelay = 0.5f; l.returnDelay = 1f; l.riseDuration = 2f; l.returnDuration = 1f; });
+        var lift = lc.gameObject;
         var p = Player(new Vector3(0, 0.6f, 0));
         Run(0.3f);
         Assert.False(lc.IsPlayerAboard);
@@ -274,17 +270,15 @@ public class WorldTests : Scene
     public void Ride_camera_takes_over_while_aboard()
     {
         Floor();
-        var top = new GameObject("Top"); top.transform.position = new Vector3(0, 10, 0);
-        var lift = Box("Lift", new Vector3(0, 0.25f, 0), new Vector3(3, 0.5f, 3));
-        lift.SetActive(false);
-        var lc = lift.AddComponent<LiftController>();
-        lc.destination = top.transform; lc.activationDelay = 0.2f;
-        var anchor = new GameObject("RideCamAnchor");
-        anchor.transform.SetParent(lift.transform, false);
-        var cam = new GameObject("RideCam").AddComponent<Unity.Cinemachine.CinemachineCamera>();
-        cam.transform.SetParent(anchor.transform, false);
-        lift.AddComponent<RideCamera>();
-        lift.SetActive(true);
+        Unity.Cinemachine.CinemachineCamera cam = null;
+        Lift(10f, l => l.activationDelay = 0.2f, lift =>
+        {
+            var anchor = new GameObject("RideCamAnchor");
+            anchor.transform.SetParent(lift.transform, false);
+            cam = new GameObject("RideCam").AddComponent<Unity.Cinemachine.CinemachineCamera>();
+            cam.transform.SetParent(anchor.transform, false);
+            lift.AddComponent<RideCamera>();
+        });
         Assert.Equal(0, cam.Priority);
         Player(new Vector3(0, 0.6f, 0));
         Run(0.6f);
