@@ -256,11 +256,12 @@ namespace UnityEngine
             if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
             Vector3 start = transform.position;
             var flags = CollisionFlags.None;
+            var blockers = Physics.Blockers(this, transform);
             int steps = Mathf.Clamp(Mathf.CeilToInt(motion.magnitude / Math.Max(0.05f, radius * 0.5f)), 1, 200);
             for (int i = 0; i < steps; i++)
             {
                 transform.position += motion / steps;
-                flags |= Physics.PushOut(this, transform, null);
+                flags |= Physics.PushOut(this, transform, null, blockers);
             }
             collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
@@ -298,10 +299,11 @@ namespace UnityEngine
         public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers.Contains((a, b));
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) { ignoredPairs.Add((a, b)); ignoredPairs.Add((b, a)); } else { ignoredPairs.Remove((a, b)); ignoredPairs.Remove((b, a)); } }
 
+        static List<Collider> Live() => Host.objects.ToList().SelectMany(g => g.GetComponents<Collider>()).Where(c => c.Live).ToList();
+
         static IEnumerable<Collider> All(int mask, QueryTriggerInteraction q) =>
-            Host.objects.ToList().Where(g => g.activeInHierarchy && (mask & (1 << g.layer)) != 0)
-                .SelectMany(g => g.GetComponents<Collider>())
-                .Where(c => c.Live && (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)));
+            Live().Where(c => (mask & (1 << c.gameObject.layer)) != 0
+                && (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)));
 
         public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(o, d, out _, max, mask, q);
         public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(o, 0f, d, out hit, max, mask, q);
@@ -348,15 +350,17 @@ namespace UnityEngine
             return hit;
         }
 
+        /// <summary>The colliders that block a collider of this owner.</summary>
+        internal static List<Collider> Blockers(Collider self, Transform owner) => Live().Where(c => Solid(self, c, owner)).ToList();
+
         static bool Solid(Collider self, Collider c, Transform owner) =>
-            c != self && c.Live && !c.isTrigger && !c.transform.IsChildOf(owner) && !ignoredPairs.Contains((self, c))
+            c != self && !c.isTrigger && !c.transform.IsChildOf(owner) && !ignoredPairs.Contains((self, c))
             && !GetIgnoreLayerCollision(self.gameObject.layer, c.gameObject.layer);
 
         /// <summary>Pushes a collider's owner out of every solid collider it overlaps.</summary>
-        internal static CollisionFlags PushOut(Collider self, Transform owner, Rigidbody body)
+        internal static CollisionFlags PushOut(Collider self, Transform owner, Rigidbody body, List<Collider> others)
         {
             var flags = CollisionFlags.None;
-            var others = Host.objects.ToList().SelectMany(g => g.GetComponents<Collider>()).Where(c => Solid(self, c, owner)).ToList();
             for (int pass = 0; pass < 3; pass++)
                 foreach (var c in others)
                 {
@@ -376,7 +380,7 @@ namespace UnityEngine
                 if (rb.useGravity) rb.linearVelocity += gravity * dt;
                 if (rb.linearDamping > 0f) rb.linearVelocity *= Math.Max(0f, 1f - rb.linearDamping * dt);
                 rb.transform.position += rb.linearVelocity * dt;
-                foreach (var col in rb.GetComponentsInChildren<Collider>()) if (col.Live && !col.isTrigger) PushOut(col, rb.transform, rb);
+                foreach (var col in rb.GetComponentsInChildren<Collider>()) if (col.Live && !col.isTrigger) PushOut(col, rb.transform, rb, Blockers(col, rb.transform));
             }
             SendTriggers();
         }
@@ -385,7 +389,7 @@ namespace UnityEngine
 
         static void SendTriggers()
         {
-            var cols = Host.objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Collider>()).Where(c => c.Live).ToList();
+            var cols = Live();
             var now = new HashSet<(Collider, Collider)>();
             foreach (var t in cols.Where(c => c.isTrigger))
                 foreach (var o in cols)
