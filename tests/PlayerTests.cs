@@ -109,6 +109,43 @@ public class PlayerTests : Scene
     }
 
     [Fact]
+    public void Air_keeps_launch_and_sprint_jump_speed_and_steers_toward_the_input()
+    {
+        Floor();
+        var king = Box("King", new Vector3(0, 0.5f, 3), new Vector3(2, 1, 2), trigger: true).AddComponent<MushroomKingLauncher>();
+        king.launchDirection = Vector3.right;
+        var p = Player(Vector3.zero);
+        Input.SetAxis("Vertical", 1f);
+        for (int i = 0; i < 60 && p.velocity.y < 10f; i++) Run(1f / 60f);
+        Input.SetAxis("Vertical", 0f);
+        float x = p.transform.position.x;
+        Run(0.3f);
+        Assert.True(p.transform.position.x - x > 10f);          // about 44.7 m/s along launchDirection
+
+        Host.Reset();
+        Floor();
+        p = Player(Vector3.zero);
+        p.mobileInput = p.gameObject.AddComponent<MobileInputHandler>();
+        p.mobileInput.sprintHeld = true;
+        Input.SetAxis("Vertical", 1f);
+        Run(0.5f);
+        Input.PressButton("Jump");
+        Run(2f / 60f);
+        Assert.InRange(p.velocity.z, 7.1f, 7.5f);               // 7 x 1.1, steered toward 5.25 at 24/s
+    }
+
+    [Fact]
+    public void A_low_pad_launch_rises_to_its_full_height()
+    {
+        Floor();
+        Box("Pad", new Vector3(0, 0.1f, 0), new Vector3(2, 0.2f, 2), trigger: true).AddComponent<JumpPad>().jumpHeightMultiplier = 0.4f;
+        var p = Player(Vector3.zero);
+        float peak = 0f;
+        for (int i = 0; i < 60; i++) { Run(1f / 60f); peak = Mathf.Max(peak, p.transform.position.y); }
+        Assert.InRange(peak, 1.15f, 1.5f);                      // 5.06^2 / (2 x 15.5 x 0.62)
+    }
+
+    [Fact]
     public void Steps_up_low_obstacles_and_vaults_waist_high_ones()
     {
         Floor();
@@ -178,11 +215,45 @@ public class PlayerTests : Scene
         // facing the ledge (+Z), right is +X
         Assert.True(p.transform.position.x > xBefore + 0.1f);
 
+    }
+
+    static PlayerTraversalController Climbing()
+    {
+        Floor();
+        Box("Wall", new Vector3(0, 2.5f, 2.5f), new Vector3(4, 5f, 3f), Climbable);
+        var p = Player(Vector3.zero);
+        Input.SetAxis("Vertical", 1f);
+        Run(0.8f);
+        Assert.Equal(State.Climbing, p.currentState);
+        return p;
+    }
+
+    [Fact]
+    public void Climb_down_wall_jump_and_ledge_drop_leave_the_wall()
+    {
+        var p = Climbing();
+        Input.SetAxis("Vertical", -1f);
+        Run(0.5f);
+        Assert.True(p.IsGrounded && p.transform.position.y < 0.05f);
+        Assert.NotEqual(State.Climbing, p.currentState);
+
         Host.Reset();
+        p = Climbing();
+        Input.SetAxis("Vertical", 0f);
+        Input.PressButton("Jump");
+        Run(0.3f);
+        Assert.Equal(State.InAir, p.currentState);
+        Assert.True(p.transform.position.z < 0f);               // pushed off the wall face at z 1
+
+        Host.Reset();
+        Floor(-1f);
         p = Hanging(out _);
         Input.SetAxis("Vertical", -1f);
         Run(1f / 60f);
         Assert.Equal(State.InAir, p.currentState);
+        Input.SetAxis("Vertical", 0f);
+        Run(0.8f);
+        Assert.True(p.IsGrounded && p.transform.position.y < -0.95f);
     }
 
     [Fact]
@@ -230,6 +301,36 @@ public class PlayerTests : Scene
     }
 
     [Fact]
+    public void Slide_ducks_under_a_bar_and_ends_when_it_lands_across_a_gap()
+    {
+        Floor();
+        Box("Bar", new Vector3(0, 1.5f, 4f), new Vector3(4, 0.6f, 0.3f));      // underside at 1.2 m
+        var p = Player(Vector3.zero);
+        Input.SetAxis("Vertical", 1f);
+        Input.SetKey(KeyCode.LeftShift, true);
+        Run(0.3f);
+        Input.SetKey(KeyCode.C, true);
+        Run(0.7f);
+        Assert.True(p.transform.position.z > 5f);
+
+        Host.Reset();
+        Box("Near", new Vector3(0, -0.5f, 0), new Vector3(4, 1, 4));
+        Box("Far", new Vector3(0, -0.5f, 5.2f), new Vector3(4, 1, 4));         // a 1.2 m gap
+        p = Player(Vector3.zero);
+        Input.SetAxis("Vertical", 1f);
+        Input.SetKey(KeyCode.LeftShift, true);
+        Run(0.1f);
+        Input.SetKey(KeyCode.C, true);
+        Run(0.5f);
+        Assert.Equal(State.Crouching, p.currentState);
+        Input.SetKey(KeyCode.C, false);
+        Run(0.2f);
+        Input.SetKey(KeyCode.C, true);                           // a crouch out of the run slides again
+        Run(2f / 60f);
+        Assert.Equal(State.SlideUnder, p.currentState);
+    }
+
+    [Fact]
     public void Swings_on_a_rope_and_lets_go_with_its_speed()
     {
         var rope = Box("Rope", new Vector3(0, 6.5f, 0), new Vector3(0.1f, 5f, 0.1f), Rope);
@@ -263,12 +364,16 @@ public class PlayerTests : Scene
         var respawn = Add<RespawnManager>("Respawn");
         var hud = Add<CanvasHUDController>("Hud");
         var canvasHud = Add<CanvasGameHUDController>("GameHUDCanvas");
-        var p = Player(new Vector3(0, 0, 5), go => { go.AddComponent<StaminaSystem>(); go.AddComponent<PlayerHealth>(); go.AddComponent<ClimbingGearSystem>(); });
+        var p = Player(new Vector3(0, 0, 5), go => { go.AddComponent<StaminaSystem>(); go.AddComponent<PlayerHealth>(); go.AddComponent<ClimbingGearSystem>(); go.AddComponent<InvisibilitySystem>(); go.AddComponent<WallClimbSystem>(); });
+        // a remote copy spawned after the local player claims the singletons in its Awake
+        Player(new Vector3(3, 0, 5), go => { go.AddComponent<Mirror.NetworkIdentity>(); go.AddComponent<InvisibilitySystem>(); go.AddComponent<WallClimbSystem>(); go.GetComponent<PlayerTraversalController>().isMultiplayer = true; });
         Run(0.1f);
         Assert.Same(p, PlayerTraversalController.Local);
         Assert.Same(p.GetComponent<StaminaSystem>(), StaminaSystem.Instance);
         Assert.Same(p.GetComponent<PlayerHealth>(), PlayerHealth.Instance);
         Assert.Same(p.GetComponent<ClimbingGearSystem>(), ClimbingGearSystem.Instance);
+        Assert.Same(p.GetComponent<InvisibilitySystem>(), InvisibilitySystem.Instance);
+        Assert.Same(p.GetComponent<WallClimbSystem>(), WallClimbSystem.Instance);
         Assert.Same(p.playerCamLookTransform, cine.Follow);
         Assert.Same(p, touch.player);
         Assert.Same(touch, p.mobileInput);

@@ -102,8 +102,10 @@ public class WorldTests : Scene
         var slope = Box("Slope", new Vector3(0, -0.5f, 15), new Vector3(10, 1, 40));
         slope.transform.rotation = Quaternion.Euler(-20f, 0, 0);        // falls toward -Z
         var boulderGo = Visual("Boulder", new Vector3(0, 0.6f, 12), Vector3.one * 2);
+        boulderGo.SetActive(false);                            // set up as its prefab is, before Awake
         var boulder = boulderGo.AddComponent<BoulderRoller>();
         boulder.sphereRadius = 1f; boulder.restResetDelay = 0.5f; boulder.maxRollTime = 6f;
+        boulderGo.SetActive(true);
         Floor(-12f);
         var relay = Box("Relay", new Vector3(0, -4f, 2), new Vector3(4, 2, 0.5f), trigger: true).AddComponent<BoulderTriggerRelay>();
         Run(0.5f);
@@ -120,10 +122,12 @@ public class WorldTests : Scene
         Run(1f);
         Assert.True(boulderGo.transform.position.z < z0 - 1f);
 
-        var col = p.GetComponent<Collider>();
         bool knocked = false;
-        for (int i = 0; i < 300 && !knocked; i++) { Run(1f / 60f); knocked = p.velocity.y > 2f || p.transform.position.z < -1f; }
+        for (int i = 0; i < 300 && !knocked; i++) { Run(1f / 60f); knocked = p.velocity.z < -10f; }
         Assert.True(knocked);
+        float z = p.transform.position.z;
+        Run(0.3f);
+        Assert.True(p.transform.position.z < z - 3f);          // shoved back by metres
         Assert.True(Until(() => !boulder.IsRolling, 5f));
         Assert.Equal(new Vector3(0, 0.6f, 12), boulderGo.transform.position);
     }

@@ -344,6 +344,12 @@ public class PlayerTraversalController : MonoBehaviour
         var healthSys = GetComponent<PlayerHealth>();
         if (healthSys != null) healthSys.BindLocalInstance();
 
+        var invisSys = GetComponent<InvisibilitySystem>();
+        if (invisSys != null) invisSys.BindLocalInstance();
+
+        var wallClimbSys = GetComponent<WallClimbSystem>();
+        if (wallClimbSys != null) wallClimbSys.BindLocalInstance();
+
         var cam = FindAnyObjectByType<ThirdPersonCameraController>();
         if (cam != null) cam.SetPlayer(this);
 
@@ -500,9 +506,10 @@ public class PlayerTraversalController : MonoBehaviour
         }
 
         bool ccGrounded = cc.isGrounded;
-        // For 0.15 s after a jump or an upward impulse, the wide ground probe would still find the
-        // floor on the first frames. Forcing ungrounded here lets the jump leave the ground.
-        if (jumpCooldownTimer > 0f) {
+        // For 0.15 s after a jump or an upward impulse, and while rising faster than 0.5, the wide
+        // ground probe would still find the floor below. Forcing ungrounded here lets the jump
+        // leave the ground.
+        if (jumpCooldownTimer > 0f || velocity.y > 0.5f) {
             isGrounded = false;
         } else {
             RaycastHit safeGroundHit;
@@ -530,6 +537,8 @@ public class PlayerTraversalController : MonoBehaviour
                 // A small downward speed keeps the controller pressed into the floor on the frame
                 // after landing, so cc.isGrounded stays true.
                 velocity.y = -2f;
+                // A slide that ran off an edge ends on landing.
+                if (isSliding) EndSlide();
                 velocity.x *= landingHorizontalDamping;
                 velocity.z *= landingHorizontalDamping;
                 anim.SetBool(H_Grounded, true);
@@ -717,12 +726,13 @@ public class PlayerTraversalController : MonoBehaviour
             }
             if (moveDir.sqrMagnitude > 0.01f)
                 transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(moveDir), rotationSharpness * Time.deltaTime);
-        } else {
-            Vector3 airDir = moveDir * airSpeed;
-            velocity.x = airDir.x;
-            velocity.z = airDir.z;
-            if (moveDir.sqrMagnitude > 0.01f)
-                transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(moveDir), rotationSharpness * 0.65f * Time.deltaTime);
+        } else if (moveDir.sqrMagnitude > 0.01f) {
+            // Air input steers the horizontal velocity toward airSpeed at airControl per second.
+            // With no input it is kept until landing, so boosts, recoils and launches carry on.
+            Vector3 airVel = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), moveDir * airSpeed, airControl * Time.deltaTime);
+            velocity.x = airVel.x;
+            velocity.z = airVel.z;
+            transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(moveDir), rotationSharpness * 0.65f * Time.deltaTime);
         }
 
         if (isGrounded) {
@@ -1136,6 +1146,7 @@ public class PlayerTraversalController : MonoBehaviour
         if (inputVert < 0f && hasReachedTop) {
             isClimbing = false;
             cc.enabled = true;
+            _climbCooldown = 0.5f;
             currentState = TraversalState.Idle;
             anim.SetFloat(H_ClimbVertSpeed, 0f);
             return;
@@ -1147,6 +1158,7 @@ public class PlayerTraversalController : MonoBehaviour
             jumpPressed = false;
             isClimbing = false;
             cc.enabled = true;
+            _climbCooldown = 0.5f;
             
             // Mild backward recoil to detach from wall while jumping
             velocity = (-transform.forward * 4.0f) + (Vector3.up * 6f);
@@ -1227,9 +1239,10 @@ public class PlayerTraversalController : MonoBehaviour
     {
         isHanging    = false;
         cc.enabled   = true;
-        // After a drop, ledge grabs are blocked for 0.35 s so the same ledge is not grabbed again
-        // at once.
+        // After a drop, ledge grabs are blocked for 0.35 s and wall climbs for 0.5 s so the same
+        // wall is not grabbed again at once.
         _ledgeGrabCooldown = 0.35f;
+        _climbCooldown = 0.5f;
         velocity     = Vector3.zero;
         currentState = TraversalState.InAir;
     }
@@ -1422,8 +1435,8 @@ public class PlayerTraversalController : MonoBehaviour
         isVaulting = false;
         isGrounded = true;
         anim.SetBool(H_Grounded, true);
-        // For 0.5 s after a climb-up, wall and ledge detection are skipped so the wall just left
-        // is not grabbed again.
+        // For 0.5 s after a climb-up (and after a climb-down, wall jump or drop), wall and ledge
+        // detection are skipped so the wall just left is not grabbed again.
         _climbCooldown = 0.5f;
         currentState = TraversalState.Idle;
     }
@@ -1437,6 +1450,7 @@ public class PlayerTraversalController : MonoBehaviour
         // Slide speed is at least run speed times the boost. With the defaults that is 6.2 × 1.5 =
         // 9.3.
         slideMoveSpeed = Mathf.Max(currentSpeed, runSpeed) * slideSpeedBoost;
+        SetCrouchCollider(true);
     }
 
     private void HandleSlide()
@@ -1446,14 +1460,17 @@ public class PlayerTraversalController : MonoBehaviour
         // slideTimer runs out.
         cc.Move(transform.forward * slideMoveSpeed * Time.deltaTime);
 
-        if (slideTimer <= 0f) {
-            isSliding    = false;
-            currentState = TraversalState.Idle;
-            anim.SetTrigger(T_SlideExit);
-            // Speed becomes crouch speed, so the next HandleMovement does not see a fast crouch
-            // and start another slide.
-            currentSpeed  = crouchSpeed;
-        }
+        if (slideTimer <= 0f) EndSlide();
+    }
+
+    private void EndSlide()
+    {
+        isSliding    = false;
+        currentState = TraversalState.Idle;
+        anim.SetTrigger(T_SlideExit);
+        // Speed becomes crouch speed, so the next HandleMovement does not see a fast crouch
+        // and start another slide.
+        currentSpeed  = crouchSpeed;
     }
 
     private void TryRopeGrab()
