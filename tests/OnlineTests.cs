@@ -154,12 +154,13 @@ public class OnlineTests : Scene, IDisposable
         Assert.True(Until(() => panel.statusText.text == "Waiting for players (1/2)..."));
         panel.QuitButton();
         Assert.False(panel.gameObject.activeSelf);
+        panel.gameObject.SetActive(true);                      // queued again with its session, so the join is on its way,
+        panel.QuitButton();                                    // and cancelled in the same frame
 
-        // bob now opens a fresh lobby instead of joining ann's
+        // bob ends up alone in a lobby instead of joining ann's
         var bob = new Client("http", "127.0.0.1", nakamaPort, "defaultkey");
-        var s = bob.AuthenticateDeviceAsync("device-bob", "bob").Result;
-        var lobby = bob.RpcAsync(s, "rpc_mm_join", "{\"mode\":\"OneVsOne\"}").Result.Payload;
-        Assert.Contains("\"players\":[{\"username\":\"bob\"", lobby);
+        var s = Bob(bob).Result;
+        Assert.True(Until(() => bob.RpcAsync(s, "rpc_mm_join", "{\"mode\":\"OneVsOne\"}").Result.Payload.Contains("\"players\":[{\"username\":\"bob\",\"team\":0}]")));
 
         nakama.Dispose();
         var offline = Panel();
@@ -211,11 +212,9 @@ public class OnlineTests : Scene, IDisposable
         var quit = Add<MatchQuitButton>("Quit");
         quit.Quit();                                           // through MatchmakingService
         Run(0.1f);
-        Assert.False(NetworkClient.active);
-        Assert.True(NetworkServer.active);                     // the client left; a host's server side is not the client's to stop
+        Assert.False(NetworkClient.active || NetworkServer.active);   // a host stops both sides
         Assert.NotSame(first, NetworkManager.singleton);       // Home was loaded again
         Assert.Equal("Home", SceneManager.GetActiveScene().name);
-        NetworkServer.Shutdown();
 
         SceneManager.Register("Home", () => Rig(gamePort));    // a Home without matchmaking
         SceneManager.LoadScene("Home");

@@ -48,6 +48,7 @@ public class MatchmakingService : MonoBehaviour
     private IClient _client;
     private ISession _session;
     private string _lobbyId;
+    private Task<IApiRpc> _join;
     private Coroutine _queue;
 
     public void Queue(GameMode mode)
@@ -65,13 +66,20 @@ public class MatchmakingService : MonoBehaviour
         OnLobbyClosed?.Invoke();
     }
 
-    /// <summary>Leaves the match, stops the client and goes back to the home scene.</summary>
+    /// <summary>Leaves the match, stops what runs (host, client or server) and goes back to the
+    /// home scene.</summary>
     public void QuitToHome()
     {
         if (_queue != null) StopCoroutine(_queue);
         _queue = null;
         Leave();
-        if (NetworkClient.active || NetworkClient.isConnected) GetComponent<NetworkManager>()?.StopClient();
+        NetworkManager manager = GetComponent<NetworkManager>();
+        if (manager != null)
+        {
+            if (NetworkServer.active && NetworkClient.isConnected) manager.StopHost();
+            else if (NetworkClient.active || NetworkClient.isConnected) manager.StopClient();
+            else if (NetworkServer.active) manager.StopServer();
+        }
         SceneManager.LoadScene(homeSceneName);
     }
 
@@ -87,8 +95,9 @@ public class MatchmakingService : MonoBehaviour
             _session = auth.Result;
         }
 
-        Task<IApiRpc> join = Rpc("rpc_mm_join", new LobbyRequest { mode = mode.ToString() });
+        Task<IApiRpc> join = _join = Rpc("rpc_mm_join", new LobbyRequest { mode = mode.ToString() });
         while (!join.IsCompleted) yield return null;
+        _join = null;
         if (join.IsFaulted) { Fail("Could not join the queue: " + Reason(join)); yield break; }
         _lobbyId = JsonUtility.FromJson<LobbyState>(join.Result.Payload).lobby_id;
 
@@ -132,6 +141,10 @@ public class MatchmakingService : MonoBehaviour
 
     private void Leave()
     {
+        // A join still on its way when the queue is stopped leaves the lobby it answers with.
+        if (_join != null)
+            _join.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) Rpc("rpc_mm_leave", new LobbyRequest { lobby_id = JsonUtility.FromJson<LobbyState>(t.Result.Payload).lobby_id }); });
+        _join = null;
         if (_client == null || _session == null || string.IsNullOrEmpty(_lobbyId)) return;
         Rpc("rpc_mm_leave", new LobbyRequest { lobby_id = _lobbyId });
         _lobbyId = null;

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public class Transform : Component, IEnumerable
     {
-        internal Transform _parent;
+        [System.NonSerialized] internal Transform _parent;    // the hierarchy is rebuilt, not copied, by Instantiate
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
