@@ -168,15 +168,21 @@ public class PlayerTests : Scene
         Assert.True(p.transform.position.z > 2f);
     }
 
-    [Fact]
-    public void Climbs_a_wall_and_over_its_top()
+    static PlayerTraversalController Climbing(float wallHeight)
     {
         Floor();
-        Box("Wall", new Vector3(0, 1.5f, 2.5f), new Vector3(4, 3f, 3f), Climbable);
+        Box("Wall", new Vector3(0, wallHeight / 2f, 2.5f), new Vector3(4, wallHeight, 3f), Climbable);
         var p = Player(Vector3.zero);
         Input.SetAxis("Vertical", 1f);
         Run(0.3f);
         Assert.Equal(State.Climbing, p.currentState);
+        return p;
+    }
+
+    [Fact]
+    public void Climbs_a_wall_and_over_its_top()
+    {
+        var p = Climbing(3f);
         bool over = false;
         for (int i = 0; i < 300 && !over; i++) { Run(1f / 60f); over = p.currentState == State.Vaulting; }
         Assert.True(over);
@@ -214,31 +220,20 @@ public class PlayerTests : Scene
         Assert.Equal(State.LedgeShimmying, p.currentState);
         // facing the ledge (+Z), right is +X
         Assert.True(p.transform.position.x > xBefore + 0.1f);
-
-    }
-
-    static PlayerTraversalController Climbing()
-    {
-        Floor();
-        Box("Wall", new Vector3(0, 2.5f, 2.5f), new Vector3(4, 5f, 3f), Climbable);
-        var p = Player(Vector3.zero);
-        Input.SetAxis("Vertical", 1f);
-        Run(0.8f);
-        Assert.Equal(State.Climbing, p.currentState);
-        return p;
     }
 
     [Fact]
     public void Climb_down_wall_jump_and_ledge_drop_leave_the_wall()
     {
-        var p = Climbing();
+        var p = Climbing(5f);
+        Run(0.5f);
         Input.SetAxis("Vertical", -1f);
         Run(0.5f);
         Assert.True(p.IsGrounded && p.transform.position.y < 0.05f);
         Assert.NotEqual(State.Climbing, p.currentState);
 
         Host.Reset();
-        p = Climbing();
+        p = Climbing(5f);
         Input.SetAxis("Vertical", 0f);
         Input.PressButton("Jump");
         Run(0.3f);
