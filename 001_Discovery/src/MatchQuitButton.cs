@@ -22,16 +22,22 @@ public class MatchQuitButton : MonoBehaviour
                 return;
             }
 
-            // Host is checked first because a host is both server and client; stopping only one
-            // side would leave the other running.
-            if (NetworkServer.active && NetworkClient.isConnected)
-                nm.StopHost();
-            else if (NetworkClient.isConnected || NetworkClient.active)
-                nm.StopClient();
-            else if (NetworkServer.active)
-                nm.StopServer();
+            StopNetwork(nm);
         }
 
         SceneManager.LoadScene(homeSceneName);
+    }
+
+    /// <summary>Stops what runs: a host both sides, a client its connection, a server its listener.</summary>
+    public static void StopNetwork(NetworkManager nm)
+    {
+        // Host is checked first because a host is both server and client; stopping only one
+        // side would leave the other running.
+        if (NetworkServer.active && NetworkClient.isConnected)
+            nm.StopHost();
+        else if (NetworkClient.isConnected || NetworkClient.active)
+            nm.StopClient();
+        else if (NetworkServer.active)
+            nm.StopServer();
     }
 }

@@ -74,12 +74,7 @@ public class MatchmakingService : MonoBehaviour
         _queue = null;
         Leave();
         NetworkManager manager = GetComponent<NetworkManager>();
-        if (manager != null)
-        {
-            if (NetworkServer.active && NetworkClient.isConnected) manager.StopHost();
-            else if (NetworkClient.active || NetworkClient.isConnected) manager.StopClient();
-            else if (NetworkServer.active) manager.StopServer();
-        }
+        if (manager != null) MatchQuitButton.StopNetwork(manager);
         SceneManager.LoadScene(homeSceneName);
     }
 
