@@ -220,6 +220,14 @@ public class PlayerTests : Scene
         Assert.Equal(State.LedgeShimmying, p.currentState);
         // facing the ledge (+Z), right is +X
         Assert.True(p.transform.position.x > xBefore + 0.1f);
+
+        // a climb-up after the shimmy still lands on the ledge top
+        Run(0.2f);
+        Input.SetAxis("Horizontal", 0f);
+        Input.SetAxis("Vertical", 1f);
+        Run(1.2f);
+        Assert.True(p.IsGrounded);
+        Assert.InRange(p.transform.position.y, 2.95f, 3.05f);
     }
 
     [Fact]

@@ -1370,8 +1370,10 @@ public class PlayerTraversalController : MonoBehaviour
             radialDir.Normalize();
             hangWallNormal = radialDir;
             // hangSurface follows the orbit so that a climb-up started after shimmying lands on
-            // the side now faced.
+            // the side now faced. It keeps its height, the ledge top.
+            float ledgeTop = hangSurface.y;
             hangSurface = _pipeCenter + radialDir * Mathf.Max(0.05f, _pipeRadius);
+            hangSurface.y = ledgeTop;
         }
     }
 
