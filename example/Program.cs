@@ -1,8 +1,8 @@
 // The start: does Unity's part and no more. It registers the "Home" scene as a builder of the
 // objects the scene holds, loads it and steps the player loop in real time until Application.Quit.
-// As the dedicated-server build it runs the [RuntimeInitializeOnLoadMethod] methods
-// (GameServerBootstrap.AutoBoot); with "-client NAME" it is the client build: it opens the
-// matchmaking panel and prints what the panel shows as it changes.
+// It runs the [RuntimeInitializeOnLoadMethod] methods; as the dedicated-server build it runs
+// headless (batch mode), so GameServerBootstrap.AutoBoot starts the server; with "-client NAME" it
+// is the client build: it opens the matchmaking panel and prints what the panel shows as it changes.
 using System;
 using kcp2k;
 using Mirror;

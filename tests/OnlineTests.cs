@@ -91,6 +91,13 @@ public class OnlineTests : Scene, IDisposable
         Assert.True(Host.QuitRequested);
         Assert.Equal(1, Host.ExitCode);
         Assert.Contains(log, l => l.StartsWith("GameServer: missing required configuration: GS_PUBLIC_HOST/-public-host GS_NAKAMA_URL/-nakama-url"));
+
+        new OnlineTests_();                                     // a client build: no server, no quit
+        HomeScene();
+        Host.StartPlayer("Home", false, typeof(GameServerBootstrap).Assembly);
+        Run(0.1f);
+        Assert.False(Host.QuitRequested);
+        Assert.Null(GameServerBootstrap.Instance);
     }
     class OnlineTests_ : Scene { }
 

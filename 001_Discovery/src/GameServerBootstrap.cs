@@ -31,10 +31,12 @@ public class GameServerBootstrap : MonoBehaviour
 
     // ---------------------------------------------------------------------------------------------
 
-    /// <summary>Runs right after the first scene is loaded and creates the persistent bootstrap object.</summary>
+    /// <summary>Runs right after the first scene is loaded in every build; only the headless
+    /// (batch-mode) dedicated-server build creates the persistent bootstrap object.</summary>
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
     private static void AutoBoot()
     {
+        if (!Application.isBatchMode) return;
         var go = new GameObject("[GameServerBootstrap]");
         DontDestroyOnLoad(go);
         go.AddComponent<GameServerBootstrap>();

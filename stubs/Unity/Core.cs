@@ -284,6 +284,7 @@ namespace UnityEngine
         internal static void Raise(string s, LogType t) => logMessageReceived?.Invoke(s, "", t);
         public static bool isPlaying => true;
         public static bool isMobilePlatform { get; set; }
+        public static bool isBatchMode { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0";

@@ -35,12 +35,12 @@ namespace UnityEngine
             EarlyUpdate = null;
         }
 
-        /// <summary>Loads the first scene, then runs the [RuntimeInitializeOnLoadMethod] methods when
-        /// the build runs them.</summary>
-        public static void StartPlayer(string firstScene, bool runRuntimeInitialize, params Assembly[] assemblies)
+        /// <summary>Loads the first scene, then runs the [RuntimeInitializeOnLoadMethod] methods, as
+        /// every build does; a headless build (the dedicated server) runs in batch mode.</summary>
+        public static void StartPlayer(string firstScene, bool batchMode, params Assembly[] assemblies)
         {
+            Application.isBatchMode = batchMode;
             if (firstScene != null) SceneManager.LoadNow(firstScene);
-            if (!runRuntimeInitialize) return;
             foreach (var asm in assemblies)
                 foreach (var t in asm.GetTypes())
                     foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
