@@ -93,6 +93,22 @@ public class WorldTests : Scene
         var rb = crate.AddComponent<Rigidbody>();
         Run(0.2f);
         Assert.True(rb.linearVelocity.z < -1f && crate.transform.position.y > 1f);
+        float peak = 0f;
+        for (int i = 0; i < 90; i++) { Run(1f / 60f); peak = Mathf.Max(peak, crate.transform.position.y); }
+        Assert.InRange(peak, 5f, 6f);                          // 5 above its start, under flight gravity
+
+        // a body with neither falls from the default peak height onto the floor, not through it
+        new Fresh();
+        Floor();
+        var pad = Box("Launch", new Vector3(0, 1, 0), new Vector3(3, 2, 3), trigger: true);
+        pad.AddComponent<Rigidbody>().isKinematic = true;
+        launcher = pad.AddComponent<BoundingBoxLauncher>();
+        launcher.delay = 0f; launcher.launchAngle = 89f;
+        var body = Box("Body", Vector3.zero, new Vector3(0.8f, 1.8f, 0.8f));
+        body.tag = "Player";
+        body.GetComponent<BoxCollider>().center = new Vector3(0, 0.9f, 0);
+        Run(7f);
+        Assert.Equal(0f, body.transform.position.y, 2);
     }
     class Fresh : Scene { }
 

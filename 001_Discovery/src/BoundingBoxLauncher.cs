@@ -91,7 +91,7 @@ public class BoundingBoxLauncher : MonoBehaviour
         }
         else if (rb != null)
         {
-            yield return DriveRigidbody(rb, velocity);
+            yield return DriveRigidbody(rb, velocity, g);
         }
         else
         {
@@ -125,9 +125,12 @@ public class BoundingBoxLauncher : MonoBehaviour
         }
     }
 
-    /// <summary>Launch a dynamic Rigidbody: set velocity and wait out the flight.</summary>
-    private IEnumerator DriveRigidbody(Rigidbody rb, Vector3 velocity)
+    /// <summary>Launch a dynamic Rigidbody: set velocity and wait out the flight, falling under
+    /// flightGravity (which the velocity was solved for) instead of the engine's gravity.</summary>
+    private IEnumerator DriveRigidbody(Rigidbody rb, Vector3 velocity, float g)
     {
+        bool usedGravity = rb.useGravity;
+        rb.useGravity = false;
         rb.linearVelocity = velocity;
         float t = 0f;
         bool rising = true;
@@ -137,6 +140,7 @@ public class BoundingBoxLauncher : MonoBehaviour
 
         while (t < maxAirTime)
         {
+            rb.linearVelocity += Vector3.down * (g * Time.deltaTime);
             if (rb.linearVelocity.y <= 0f) rising = false;
             if (!rising && t > 0.15f && Physics.Raycast(rb.position + Vector3.up * 0.1f, Vector3.down, 0.4f))
                 break;
@@ -144,6 +148,7 @@ public class BoundingBoxLauncher : MonoBehaviour
             t += Time.deltaTime;
             yield return null;
         }
+        rb.useGravity = usedGravity;
     }
 
     /// <summary>Fallback: integrate arc position when there's no CC/Rigidbody.</summary>
@@ -159,8 +164,13 @@ public class BoundingBoxLauncher : MonoBehaviour
             player.position += velocity * dt;
 
             if (velocity.y <= 0f) rising = false;
-            if (!rising && t > 0.15f && Physics.Raycast(player.position + Vector3.up * 0.1f, Vector3.down, 0.2f))
+            // The ray reaches back up over this frame's drop, so a fast fall lands on the ground
+            // it passed through, and the player is set on it.
+            if (!rising && t > 0.15f && Physics.Raycast(player.position + Vector3.up * (0.1f - velocity.y * dt), Vector3.down, out RaycastHit ground, 0.2f - velocity.y * dt))
+            {
+                player.position = new Vector3(player.position.x, ground.point.y, player.position.z);
                 break;
+            }
 
             t += dt;
             yield return null;
