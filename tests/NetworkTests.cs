@@ -108,6 +108,9 @@ public class NetworkTests : Scene
         client.ConnectToFirstDiscovered();
         Assert.True(Until(() => NetworkServer.connections.Count == 1));
         client.StopClient();
+        client.ConnectToFirstDiscovered();
+        client.Stop();                                          // while still connecting
+        Assert.False(NetworkClient.active);
         server.Stop();
         Assert.False(NetworkServer.active);
 

@@ -162,10 +162,11 @@ namespace Mirror.Discovery
             if (NetworkManager.singleton != null)
             {
                 // Host is tested first because a host is both server and connected client;
-                // StopHost shuts down both sides.
+                // StopHost shuts down both sides. A client still connecting is active, not yet
+                // connected, and is stopped too.
                 if (NetworkServer.active && NetworkClient.isConnected)
                     NetworkManager.singleton.StopHost();
-                else if (NetworkClient.isConnected)
+                else if (NetworkClient.active)
                     NetworkManager.singleton.StopClient();
                 else if (NetworkServer.active)
                     NetworkManager.singleton.StopServer();
