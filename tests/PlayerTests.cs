@@ -130,8 +130,12 @@ public class PlayerTests : Scene
         Input.SetAxis("Vertical", 1f);
         Run(0.5f);
         Input.PressButton("Jump");
-        Run(2f / 60f);
-        Assert.InRange(p.velocity.z, 7.1f, 7.5f);               // 7 x 1.1, steered toward 5.25 at 24/s
+        Run(10f / 60f);
+        Assert.InRange(p.velocity.z, 7.6f, 7.8f);               // 7 x 1.1, kept while held forward
+        Input.SetAxis("Vertical", 0f);
+        Input.SetAxis("Horizontal", 1f);
+        Run(5f / 60f);
+        Assert.True(p.velocity.x > 1f);                         // steered toward +X at 24/s
     }
 
     [Fact]
@@ -228,6 +232,18 @@ public class PlayerTests : Scene
         Run(1.2f);
         Assert.True(p.IsGrounded);
         Assert.InRange(p.transform.position.y, 2.95f, 3.05f);
+
+        // backing into a climbable wall a metre high grabs it standing on the floor, not in it
+        Host.Reset();
+        Floor();
+        new GameObject("Camera", typeof(Camera)) { tag = "MainCamera" };
+        Box("Low", new Vector3(0, 0.5f, -1.5f), new Vector3(4, 1f, 0.4f), Climbable);
+        p = Player(Vector3.zero);
+        Input.SetAxis("Vertical", -1f);
+        bool grabbed = false; float lowest = 0f;
+        for (int i = 0; i < 90; i++) { Run(1f / 60f); grabbed |= p.currentState == State.LedgeHanging; lowest = Mathf.Min(lowest, p.transform.position.y); }
+        Assert.True(grabbed);
+        Assert.True(lowest > -0.05f);
     }
 
     [Fact]
@@ -266,14 +282,26 @@ public class PlayerTests : Scene
         var p = Hanging(out _, 3f, go => { gear = go.AddComponent<ClimbingGearSystem>(); });
         Assert.NotEqual(State.LedgeHanging, p.currentState);   // out of reach without gloves
 
-        Host.Reset();
-        new Scene_();
-        p = Player(new Vector3(0, 1.6f, 0), go => { gear = go.AddComponent<ClimbingGearSystem>(); go.SetActive(true); gear.GrantGear("GlueGloves"); go.SetActive(false); });
-        Box("Ledge", new Vector3(0, 1f, 4.5f), new Vector3(6, 4f, 3f), Climbable);
+        PlayerTraversalController Gloved()
+        {
+            Host.Reset();
+            new Scene_();
+            Box("Ledge", new Vector3(0, 1f, 4.5f), new Vector3(6, 4f, 3f), Climbable);
+            return Player(new Vector3(0, 1.6f, 0), go => { gear = go.AddComponent<ClimbingGearSystem>(); go.SetActive(true); gear.GrantGear("GlueGloves"); go.SetActive(false); });
+        }
+        p = Gloved();
         Run(0.6f);
         Assert.True(p.currentState == State.LedgeHanging || p.currentState == State.LedgeShimmying);
         Assert.True(p.transform.position.z > 2f);
         Assert.False(gear.hasGlueGloves);
+
+        // up held during the pull climbs on from the ledge once the pull has arrived there
+        p = Gloved();
+        for (int i = 0; i < 60 && p.currentState != State.LedgeHanging; i++) Run(1f / 60f);
+        Input.SetAxis("Vertical", 1f);
+        for (int i = 0; i < 60 && p.currentState == State.LedgeHanging; i++) Run(1f / 60f);
+        Assert.Equal(State.Vaulting, p.currentState);
+        Assert.True(p.transform.position.z > 2.4f);
     }
     class Scene_ : Scene { }
 
@@ -353,6 +381,8 @@ public class PlayerTests : Scene
         Assert.Equal(State.InAir, p.currentState);
         Assert.Equal(p.ropeSwing.GetReleaseVelocity(), p.velocity);
         Assert.True(p.velocity.magnitude > 0.3f);
+        Run(0.3f);
+        Assert.NotEqual(State.RopeSwinging, p.currentState);    // not caught again by the same rope
     }
 
     [Fact]
@@ -375,6 +405,11 @@ public class PlayerTests : Scene
         Assert.Same(p.GetComponent<StaminaSystem>(), StaminaSystem.Instance);
         Assert.Same(p.GetComponent<PlayerHealth>(), PlayerHealth.Instance);
         Assert.Same(p.GetComponent<ClimbingGearSystem>(), ClimbingGearSystem.Instance);
+        Assert.Same(p.GetComponent<InvisibilitySystem>(), InvisibilitySystem.Instance);
+        Assert.Same(p.GetComponent<WallClimbSystem>(), WallClimbSystem.Instance);
+        // and one spawned after the local player has bound them
+        Player(new Vector3(-3, 0, 5), go => { go.AddComponent<Mirror.NetworkIdentity>(); go.AddComponent<InvisibilitySystem>(); go.AddComponent<WallClimbSystem>(); go.GetComponent<PlayerTraversalController>().isMultiplayer = true; });
+        Run(1f / 60f);
         Assert.Same(p.GetComponent<InvisibilitySystem>(), InvisibilitySystem.Instance);
         Assert.Same(p.GetComponent<WallClimbSystem>(), WallClimbSystem.Instance);
         Assert.Same(p.playerCamLookTransform, cine.Follow);
@@ -434,6 +469,12 @@ public class PlayerTests : Scene
         Run(1f / 60f);
         Assert.True(d.isOnNarrowSurface);
         Assert.False(d.hasObstacleAhead);
+        go.transform.position = new Vector3(5, 0, 0);           // at the edge of wide ground
+        var wide = Box("Wide", new Vector3(0, -0.5f, 0), new Vector3(10, 1, 20));
+        Run(1f / 60f);
+        Assert.False(d.isOnNarrowSurface);
+        wide.SetActive(false);
+        go.transform.position = Vector3.zero;
 
         var obstacle = Box("Obstacle", new Vector3(0, 0.15f, 0.6f), new Vector3(2, 0.3f, 0.2f));
         obstacle.transform.localScale = new Vector3(1, 1, 1);

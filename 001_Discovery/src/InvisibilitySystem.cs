@@ -25,7 +25,9 @@ public class InvisibilitySystem : MonoBehaviour
 
     void Awake()
     {
-        Instance = this;
+        // Only an empty Instance is claimed, so a player spawned later never takes it from the
+        // local one that BindLocalInstance set.
+        if (Instance == null) Instance = this;
         if (meshRoot == null) meshRoot = transform;
     }
 

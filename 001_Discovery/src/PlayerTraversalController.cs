@@ -222,6 +222,7 @@ public class PlayerTraversalController : MonoBehaviour
 
     private float _climbCooldown;
     private float _ledgeGrabCooldown;
+    private float _ropeGrabCooldown;
     private float airTime;
     private float _respawnGroundLock;
 
@@ -388,6 +389,7 @@ public class PlayerTraversalController : MonoBehaviour
         UpdateTimers();
         if (_climbCooldown > 0f) _climbCooldown -= Time.deltaTime;
         if (_ledgeGrabCooldown > 0f) _ledgeGrabCooldown -= Time.deltaTime;
+        if (_ropeGrabCooldown > 0f) _ropeGrabCooldown -= Time.deltaTime;
 
         // Blend IK grounder weight via cached reflection property
         if (grounder != null && weightProp != null) {
@@ -727,9 +729,11 @@ public class PlayerTraversalController : MonoBehaviour
             if (moveDir.sqrMagnitude > 0.01f)
                 transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(moveDir), rotationSharpness * Time.deltaTime);
         } else if (moveDir.sqrMagnitude > 0.01f) {
-            // Air input steers the horizontal velocity toward airSpeed at airControl per second.
-            // With no input it is kept until landing, so boosts, recoils and launches carry on.
-            Vector3 airVel = Vector3.MoveTowards(new Vector3(velocity.x, 0f, velocity.z), moveDir * airSpeed, airControl * Time.deltaTime);
+            // Air input steers the horizontal velocity toward the input at airControl per second,
+            // at airSpeed or the speed it already has if that is more, so boosts, recoils and
+            // launches carry on while steered. With no input it is kept until landing.
+            Vector3 flatVel = new Vector3(velocity.x, 0f, velocity.z);
+            Vector3 airVel = Vector3.MoveTowards(flatVel, moveDir * Mathf.Max(airSpeed, flatVel.magnitude), airControl * Time.deltaTime);
             velocity.x = airVel.x;
             velocity.z = airVel.z;
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(moveDir), rotationSharpness * 0.65f * Time.deltaTime);
@@ -1184,9 +1188,11 @@ public class PlayerTraversalController : MonoBehaviour
         transform.rotation = Quaternion.LookRotation(-wallNorm);
 
         // The hang puts the feet 2.0 below the ledge top, the same height that TryFindLedge scores
-        // best.
+        // best, but never below a floor under the hang spot, as at a ledge only a metre high.
         float hangHeight = surface.y - 2f;
         Vector3 snapPos = wallPt + (wallNorm * (cc.radius + 0.05f));
+        if (Physics.Raycast(new Vector3(snapPos.x, surface.y, snapPos.z), Vector3.down, out RaycastHit floorHit, 2f, groundLayer | climbableLayer, QueryTriggerInteraction.Ignore))
+            hangHeight = Mathf.Max(hangHeight, floorHit.point.y);
         snapPos.y = hangHeight;
 
         float dist = Vector3.Distance(transform.position, snapPos);
@@ -1251,6 +1257,10 @@ public class PlayerTraversalController : MonoBehaviour
     {
         isGrounded = false;
         anim.SetBool(H_Grounded, false);
+
+        // A glue-glove pull still carrying the player to the ledge has the controller off; input
+        // waits until it has arrived.
+        if (!cc.enabled) return;
 
         // Up or jump while hanging mantles onto hangSurface. The buffered jump is used up so it
         // does not fire again after the climb.
@@ -1477,7 +1487,7 @@ public class PlayerTraversalController : MonoBehaviour
 
     private void TryRopeGrab()
     {
-        if (isGrounded || isHanging || isOnRope) return;
+        if (isGrounded || isHanging || isOnRope || _ropeGrabCooldown > 0f) return;
         if (ropeSwing == null) return;
 
         // Only airborne players are checked, within 0.6 of a point 1 above the feet. When several
@@ -1510,6 +1520,8 @@ public class PlayerTraversalController : MonoBehaviour
         cc.enabled   = true;
         currentState = TraversalState.InAir;
         velocity     = ropeSwing.GetReleaseVelocity();
+        // For 0.5 s the rope just let go of cannot be grabbed again while still within reach.
+        _ropeGrabCooldown = 0.5f;
         anim.SetTrigger(T_RopeRelease);
     }
 

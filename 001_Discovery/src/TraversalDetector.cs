@@ -81,8 +81,9 @@ public class TraversalDetector : MonoBehaviour
         // class.
         hasObstacleAhead = true;
 
-        // Step 2: From fwdHit.point, probe DOWN to find the obstacle's top surface
-        Vector3 rayOrigin = fwdHit.point + Vector3.up * 2.5f;
+        // Step 2: From just inside fwdHit.point, probe DOWN to find the obstacle's top surface. The
+        // 0.05 step past the face keeps the ray from grazing down the face plane to the ground.
+        Vector3 rayOrigin = fwdHit.point - fwdHit.normal * 0.05f + Vector3.up * 2.5f;
         // The down ray starts 2.5 above the forward hit and runs 3, so it only finds tops between
         // 0.5 below and 2.5 above that point; the forward hit is about 0.25 above the pivot, so
         // that is roughly -0.25 to 2.75 above it.
@@ -147,12 +148,11 @@ public class TraversalDetector : MonoBehaviour
         bool rightSupported = Physics.CheckSphere(rightPoint, probeRadius, walkable, QueryTriggerInteraction.Ignore);
         bool centerSupported = Physics.CheckSphere(origin, 0.15f, walkable, QueryTriggerInteraction.Ignore);
 
-        // True narrow support: the center is supported, but at least one side is missing support
+        // True narrow support: the center is supported, but both sides are missing support
         if (centerSupported)
         {
-            // One missing side is enough, so standing at the edge of wide ground also counts as
-            // narrow.
-            if (!leftSupported || !rightSupported)
+            // One missing side alone is the edge of wide ground, not a narrow surface.
+            if (!leftSupported && !rightSupported)
                 isOnNarrowSurface = true;
         }
     }

@@ -33,8 +33,9 @@ public class WallClimbSystem : MonoBehaviour
     private void Awake()
     {
         _ptc = GetComponent<PlayerTraversalController>();
-        // The most recent Awake takes Instance. OnEnable only fills it when it is empty.
-        Instance = this;
+        // Awake and OnEnable only fill an empty Instance, so a player spawned later never takes it
+        // from the local one that BindLocalInstance set.
+        if (Instance == null) Instance = this;
     }
 
     private void OnEnable()
