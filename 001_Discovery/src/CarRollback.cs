@@ -56,8 +56,9 @@ public class CarRollback : MonoBehaviour
     {
         _renderers = GetComponentsInChildren<Renderer>();
 
-        // Reuse any collider the car already has; only fit a box when there is none.
-        if (GetComponentInChildren<Collider>() == null) FitBoxCollider();
+        // Reuse any solid collider the car already has; only fit a box when there is none (a
+        // trigger volume does not hold the car up).
+        if (!System.Array.Exists(GetComponentsInChildren<Collider>(), c => !c.isTrigger)) FitBoxCollider();
 
         var roll = new PhysicsMaterial(name + "_Roll")
         {
@@ -92,12 +93,14 @@ public class CarRollback : MonoBehaviour
             Debug.Log($"[CarRollback] Disabled FloatingObjects on '{name}' so physics can drive it.", this);
         }
 
-        // Sight-gated rigs start frozen and wait for a look. Otherwise physics runs now.
+        // Sight-gated rigs start frozen and wait for a look. Otherwise physics runs now, even on a
+        // body that was set up kinematic.
         if (requirePlayerSight)
         {
             _rb.isKinematic = true;
             _nextCheck = Random.value * checkInterval; // stagger so not every car scans on the same frame
         }
+        else _rb.isKinematic = false;
     }
 
     private void Update()

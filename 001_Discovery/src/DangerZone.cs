@@ -75,8 +75,8 @@ public class DangerZone : MonoBehaviour
 
         // Draw a warning icon above the zone
         Gizmos.color = Color.red;
-        // Gizmos.matrix is still set from the box branch here, so the icon position may be off for
-        // box zones.
+        // The box branch's matrix is reset, so the icon's world position is not transformed twice.
+        Gizmos.matrix = Matrix4x4.identity;
         Gizmos.DrawIcon(transform.position, "console.erroricon.sml", true);
     }
 }

@@ -126,7 +126,8 @@ public class GameHUDController : MonoBehaviour
     }
     /// <summary>
     /// Each enable re-queries the elements and registers the callbacks again; OnDisable removes the
-    /// pointer handlers so they are not doubled on the next enable.
+    /// pointer handlers so they are not doubled on the next enable, and releases any stick, look or
+    /// sprint finger still held, since its up event can no longer arrive.
     /// </summary>
     void OnEnable()  => StartCoroutine(InitAfterLayout());
     void OnDisable() => UnregisterCallbacks();
@@ -137,12 +138,15 @@ public class GameHUDController : MonoBehaviour
         // Waiting two frames lets UI Toolkit build and lay out the document, so queries succeed
         // and resolvedStyle sizes are non-zero.
         yield return null; yield return null;
+        // The countdown starts with the first layout; a later enable leaves it as it was, so a
+        // timer stopped by StopTimer stays stopped.
+        bool firstLayout = _root == null;
         _root = _doc.rootVisualElement;
         AutoBindPlayerReferences();
         CacheElements();
         RegisterCallbacks();
         RefreshAllLabels();
-        _timerGoing = true;
+        if (firstLayout) _timerGoing = true;
     }
 
     void Update()
@@ -323,6 +327,10 @@ public class GameHUDController : MonoBehaviour
             hud.UnregisterCallback<PointerUpEvent>(OnPointerUp);
             hud.UnregisterCallback<PointerCancelEvent>(OnPointerCxl);
         }
+        // No up event reaches a disabled HUD, so fingers still held are released here.
+        if (_joyId != -1) ReleaseJoy(_joyId);
+        if (_lookId != -1) ReleaseLook(_lookId);
+        if (_sprintId != -1) ReleaseSprint(_sprintId);
     }
 
     void WireBtn(string elementName, Action action)

@@ -54,10 +54,12 @@ public class NpcSpeechBubble : MonoBehaviour
 
     void Awake()
     {
-        // Find the top of the NPC's geometry (all renderers), plus clearance.
-        float top = transform.position.y + 2f;
+        // Find the top of the NPC's geometry (all renderers), plus clearance. With no renderer the
+        // head is taken to be 2 above the origin.
+        float top = float.NegativeInfinity;
         foreach (var r in GetComponentsInChildren<Renderer>())
             top = Mathf.Max(top, r.bounds.max.y);
+        if (float.IsNegativeInfinity(top)) top = transform.position.y + 2f;
         // Stored relative to the origin, since the canvas is a child and positioned in local
         // space.
         _topY = (top - transform.position.y) + headClearance;
